@@ -1,0 +1,206 @@
+using System;
+using System.Collections.Generic;
+using Brarelor.IRC;
+using System.Data;
+using System.IO;
+
+namespace Brarelor.Cowbell
+{
+    /// <summary>
+    /// Tracks IRC users, their channel memberships and stored accounts.
+    /// </summary>
+    public class CowbellUserManager
+    {
+        public List<CowbellUser> Accounts = new List<CowbellUser>();
+        IRCClient irc = null;
+        StreamWriter LogFile = null;
+        CowbellStorageManager Storage;
+        private bool Debug = false;
+
+        public CowbellUserManager(IRCClient irc, StreamWriter logfile, bool DebugMode, CowbellStorageManager cbs)
+        {
+            this.irc = irc;
+            LogFile = logfile;
+            this.Debug = DebugMode;
+            Storage = cbs;
+        }
+
+        private static string Escape(string s)
+        {
+            return s == null ? s : s.Replace("'", "''");
+        }
+
+        public void UserJoinedChannel(string nick, string channel)
+        {
+            CowbellUserLevel level = CowbellUserLevel.User;
+            channel = channel.Trim(':');
+            if (nick.StartsWith("@"))
+            {
+                level = CowbellUserLevel.Operator;
+            }
+            if (nick.StartsWith("+"))
+            {
+                level = CowbellUserLevel.Voice;
+            }
+            if (GetUser(nick) == null)
+            {
+                CowbellUser cu = new CowbellUser(nick.TrimStart('@', '+'));
+                cu.Channels.Add(new CowbellChannelMembership(channel, level, false));
+                Accounts.Add(cu);
+            }
+            else
+            {
+                bool authenticated = false;
+                CowbellUser cu = (CowbellUser)GetUser(nick);
+
+                if (GetUser(nick).GlobalUserLevel == CowbellUserLevel.Controller)
+                {
+                    level = CowbellUserLevel.Controller;
+                    authenticated = cu.Authenticated;
+                }
+
+                if (!GetUser(nick).InChannel(channel))
+                {
+                    GetUser(nick).Channels.Add(new CowbellChannelMembership(channel, level, authenticated));
+                }
+            }
+        }
+
+
+        public CowbellUser GetUser(string nick)
+        {
+            foreach (CowbellUser cu in Accounts)
+            {
+                if (cu.Nick.ToLower() == nick.TrimStart('@', '+').ToLower())
+                {
+                    return cu;
+                }
+            }
+            return null;
+        }
+
+        public List<CowbellUser> GetUserList(string channel)
+        {
+            List<CowbellUser> lst = new List<CowbellUser>();
+            foreach (CowbellUser cu in Accounts)
+            {
+                if (cu.InChannel(channel))
+                {
+                    lst.Add(cu);
+                }
+            }
+            return lst;
+        }
+
+        public List<string> GetNickList(string channel)
+        {
+            List<string> lst = new List<string>();
+            foreach (CowbellUser cu in Accounts)
+            {
+                if (cu.InChannel(channel))
+                {
+                    lst.Add(cu.Nick);
+                }
+            }
+            return lst;
+        }
+
+        public bool CreateAccount(string Username, string Password, string Email)
+        {
+            DataTable dt = Storage.GetRecords("accounts", "acc_name = '" + Escape(Username) + "'");
+            if (dt.Rows.Count > 0)
+            {
+                throw new Exception("The account name already exists.");
+            }
+            try
+            {
+                dt.Rows.Add(0, Username, Password, "", DateTime.Now, CowbellUserLevel.User, Email);
+                Storage.SaveRecords("accounts", dt);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                throw (ex);
+            }
+        }
+
+
+        public bool SetUserLevel(CowbellUser CallingUser, string Channel, string TargetUsername, CowbellUserLevel TargetUserLevel)
+        {
+            Channel = Channel.ToLower();
+            if (CallingUser.Authenticated)
+            {
+                CowbellUserLevel cu = CallingUser.ChannelUserLevel(Channel);
+                if ((int)cu > (int)TargetUserLevel || cu == CowbellUserLevel.Controller)
+                {
+                    DataTable dt = Storage.GetRecords("accounts", "acc_name = '" + Escape(TargetUsername) + "'");
+                    if (dt.Rows.Count > 0)
+                    {
+                        int accid = Convert.ToInt32(dt.Rows[0]["acc_id"].ToString());
+                        if (accid != CallingUser.UserID)
+                        {
+                            if (TargetUserLevel == CowbellUserLevel.Controller)
+                            {
+                                dt.Rows[0]["acc_level"] = Convert.ToInt32(CowbellUserLevel.Controller).ToString();
+                                Storage.SaveRecords("accounts", dt);
+                            }
+                            Storage.Reset();
+                            DataTable dt2 = Storage.GetRecords("channel_levels", "chl_channel = '" + Escape(Channel) + "' AND chl_account = " + accid);
+                            if(dt2.Rows.Count == 0) {
+                                dt2.Rows.Add(0,Channel,accid,(int)TargetUserLevel); 
+                            } else{ 
+                                dt2.Rows[0]["chl_level"] = (int)TargetUserLevel; 
+                            }
+                            Storage.SaveRecords("channel_levels",dt2);
+                            return true;
+                        }
+                        throw new Exception("You cannot set your own user level.");
+                    }
+                    throw new Exception("The target account does not exist.");
+                }
+                throw new Exception("You cannot set the user level of another user that high.");
+            }
+            throw new Exception("Calling user must be logged in.");
+        }
+
+        public bool Authenticate(string Username, string Password)
+        {
+            DataTable dt = Storage.GetCustomData("SELECT * FROM accounts WHERE acc_name = '"+Escape(Username)+"' AND acc_password = '"+Escape(Password)+"'");
+            if (dt.Rows.Count > 0)
+            {
+                return true;
+            }
+            return false;
+        }
+
+        public int GetAccountID(string AccountName)
+        {
+            DataTable dt = Storage.GetCustomData("SELECT * FROM accounts WHERE acc_name = '" + Escape(AccountName) + "'");
+            if (dt.Rows.Count > 0)
+            {
+                return Convert.ToInt32(dt.Rows[0]["acc_id"]);
+            }
+            return 0;
+        }
+
+        public string GetAccountProperty(string AccountName, string PropertyName)
+        {
+            DataTable dt = Storage.GetCustomData("SELECT * FROM accounts WHERE acc_name = '" + Escape(AccountName) + "'");
+            if (dt.Rows.Count > 0)
+            {
+                return dt.Rows[0][PropertyName].ToString();
+            }
+            return string.Empty;
+        }
+
+        public CowbellUserLevel GetAccountChannelLevel(string Channel, CowbellUser cu)
+        {
+            DataTable dt = Storage.GetCustomData("SELECT * FROM channel_levels WHERE chl_channel = '" + Escape(Channel) + "' AND chl_account = " + cu.UserID);
+            if (dt.Rows.Count > 0)
+            {
+                return (CowbellUserLevel)Enum.Parse(typeof(CowbellUserLevel), dt.Rows[0]["chl_level"].ToString());
+            }
+            return CowbellUserLevel.User;
+        }
+    }
+}
