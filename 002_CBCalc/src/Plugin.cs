@@ -65,7 +65,7 @@ namespace CBCalc
                 // never register "calc" twice.
                 if (CommandList.Count == 0)
                 {
-                    CommandList.Add(new CowbellCommandDefinition("calc", "Work out the result of an equation.", CowbellUserLevel.Normal));
+                    CommandList.Add(new CowbellCommandDefinition("calc", "Work out the result of an equation.", CowbellUserLevel.User));
                 }
 
                 return CommandList;
@@ -80,7 +80,7 @@ namespace CBCalc
             get
             {
 
-                return CowbellEvents.IRCTextReceived;
+                return CowbellEvents.Command;
             }
         }
 
@@ -91,7 +91,7 @@ namespace CBCalc
 
             CowbellOutput cbOutput = new CowbellOutput();
 
-            if (cev.EventType == CowbellEvents.IRCTextReceived)
+            if (cev.EventType == CowbellEvents.Command)
             {
 
 
@@ -102,7 +102,7 @@ namespace CBCalc
                 {
                     if (!IsArithmetic(cev.EventData[1]))
                     {
-                        cbOutput.Lines.Add(new CowbellOutputLine("I was unable to calculate that equation.", cev.ReplyTarget, CowbellOutputType.SendPrivateMessage));
+                        cbOutput.Lines.Add(new CowbellOutputLine("I was unable to calculate that equation.", cev.ReplyTarget, CowbellOutputType.Message));
                         return cbOutput;
                     }
 
@@ -116,17 +116,17 @@ namespace CBCalc
                         DataTable r = CBUtility.StorageManager.GetCustomData("SELECT " + cev.EventData[1]);
                         if(r.Rows.Count > 0)
                         {
-                            cbOutput.Lines.Add(new CowbellOutputLine("Result: " + r.Rows[0][0].ToString(), cev.ReplyTarget, CowbellOutputType.SendPrivateMessage));
+                            cbOutput.Lines.Add(new CowbellOutputLine("Result: " + r.Rows[0][0].ToString(), cev.ReplyTarget, CowbellOutputType.Message));
                         }
                         else
                         {
-                          cbOutput.Lines.Add(new CowbellOutputLine("I was unable to calculate that equation.", cev.ReplyTarget, CowbellOutputType.SendPrivateMessage));
+                          cbOutput.Lines.Add(new CowbellOutputLine("I was unable to calculate that equation.", cev.ReplyTarget, CowbellOutputType.Message));
 
                         }
                     }
                     catch
                     {
-                        cbOutput.Lines.Add(new CowbellOutputLine("I was unable to calculate that equation.", cev.ReplyTarget, CowbellOutputType.SendPrivateMessage));
+                        cbOutput.Lines.Add(new CowbellOutputLine("I was unable to calculate that equation.", cev.ReplyTarget, CowbellOutputType.Message));
                     }
                     
                 }

@@ -93,6 +93,7 @@ namespace Cowbell
             PluginProcessor.Elapsed += new ElapsedEventHandler(PluginProcessor_Elapsed);
             QuitMessage.Start();
             var t = new Thread(QuitMessageServer);
+            t.IsBackground = true;
             t.Start();
         }
 
@@ -121,6 +122,7 @@ namespace Cowbell
 
         void PluginProcessor_Elapsed(object sender, ElapsedEventArgs e)
         {
+            ProcessInbox();
         }
 
         /// <summary>
@@ -156,7 +158,7 @@ namespace Cowbell
                     catch (Exception ex)
                     {
                         Log("[Inbox] " + dll + " is not a plugin.  " + ex.Message);
-                        return;
+                        continue;
                     }
                     if (plugin != null)
                     {
@@ -271,7 +273,7 @@ namespace Cowbell
                 irc.SendRaw("NICK " + irc.IrcNick);
             }
 
-            CowbellEventValues cev = EventValues(e.Nick, e.Target, CowbellEvents.PartChannel);
+            CowbellEventValues cev = EventValues(e.Nick, e.Target, CowbellEvents.Part);
             InvokePlugins(cev);
 
         }
@@ -307,7 +309,7 @@ namespace Cowbell
             }
             else
             {
-                Users.GetUser(e.Nick).RemoveChannel(e.Target);
+                Users.GetUser(e.TargetNicks).RemoveChannel(e.Target);
             }
         }
 
@@ -361,7 +363,7 @@ namespace Cowbell
                                 if ((usr != null) && (usr.ChannelUserLevel(bits[0]) >= thingo.RequiredUserLevel))
                                 {
                                     Log("Executing command " + thingo.Command + " in private message mode 0");
-                                    CowbellEventValues cev = EventValues(e.Nick, bits[0], CowbellEvents.UserCommand);
+                                    CowbellEventValues cev = EventValues(e.Nick, bits[0], CowbellEvents.Command);
                                     cev.ReplyTarget = e.Nick;
                                     cev.EventData.Add(parts[0]);
                                     if (bits.Length > 1) cev.EventData.Add(bits[1]);
@@ -379,7 +381,7 @@ namespace Cowbell
                                 if ((usr != null) && (usr.GlobalUserLevel >= thingo.RequiredUserLevel))
                                 {
                                     Log("Executing command " + thingo.Command + " in private message mode 1");
-                                    CowbellEventValues cev = EventValues(e.Nick, e.Nick, CowbellEvents.UserCommand);
+                                    CowbellEventValues cev = EventValues(e.Nick, e.Nick, CowbellEvents.Command);
                                     cev.EventData.Add(parts[0]);
                                     if (parts.Length > 1) cev.EventData.Add(parts[1]);
                                     InvokePlugins(cev);
@@ -396,7 +398,7 @@ namespace Cowbell
                             if ((usr != null) && (usr.GlobalUserLevel >= thingo.RequiredUserLevel))
                             {
                                 Log("Executing command " + thingo.Command + " in private message mode 2");
-                                CowbellEventValues cev = EventValues(e.Nick, e.Nick, CowbellEvents.UserCommand);
+                                CowbellEventValues cev = EventValues(e.Nick, e.Nick, CowbellEvents.Command);
                                 cev.EventData.Add(parts[0]);
                                 if (parts.Length > 1) cev.EventData.Add(parts[1]);
                                 InvokePlugins(cev);
@@ -412,7 +414,7 @@ namespace Cowbell
             }
             if (e.EventData[0] == CommandCharacter)
             {
-                if (e.EventData == CommandCharacter + "debug" && Users.GetUser(e.Nick) != null && Users.GetUser(e.Nick).GlobalUserLevel == CowbellUserLevel.SuperAdmin)
+                if (e.EventData == CommandCharacter + "debug" && Users.GetUser(e.Nick) != null && Users.GetUser(e.Nick).GlobalUserLevel == CowbellUserLevel.Controller)
                 {
                     Debug = !Debug;
                     irc.Say(e.Target, "Debug mode: " + Debug);
@@ -442,7 +444,7 @@ namespace Cowbell
                                             set = true;
                                             if (usr.ChannelUserLevel(e.Target) >= setting.UserLevel)
                                             {
-                                                CowbellEventValues cev = EventValues(e.Nick, e.Target, CowbellEvents.SetCommand);
+                                                CowbellEventValues cev = EventValues(e.Nick, e.Target, CowbellEvents.Config);
                                                 cev.ReplyTarget = e.Target;
                                                 cev.EventData.Add(parts[0]);
                                                 if (parts.Length > 1) cev.EventData.Add(parts[1]);
@@ -476,7 +478,7 @@ namespace Cowbell
                         if ((u != null) && (u.ChannelUserLevel(e.Target) >= thingy.RequiredUserLevel))
                         {
 
-                            CowbellEventValues cev = EventValues(e.Nick, e.Target, CowbellEvents.UserCommand);
+                            CowbellEventValues cev = EventValues(e.Nick, e.Target, CowbellEvents.Command);
                             cev.EventData.Add(bits[0].ToLower());
                             if (bits.Length > 1) cev.EventData.Add(bits[1]);
                             InvokePlugins(cev);
@@ -490,7 +492,7 @@ namespace Cowbell
             }
             else
             {
-                CowbellEventValues cev = EventValues(e.Nick, e.Target, CowbellEvents.MessageReceived);
+                CowbellEventValues cev = EventValues(e.Nick, e.Target, CowbellEvents.PrivMsg);
                 cev.EventData.Add(e.EventData);
                 InvokePlugins(cev);
             }
@@ -560,11 +562,11 @@ namespace Cowbell
                     Log("Flood Warning: Data received from plugin exceeds 400 characters and has been truncated.");
                     line = line.Substring(0, 400) + "...";
                 }
-                if (l.OutputType == CowbellOutputType.Say)
+                if (l.OutputType == CowbellOutputType.Message)
                 {
                     irc.Say(l.Target, line);
                 }
-                if (l.OutputType == CowbellOutputType.Notify)
+                if (l.OutputType == CowbellOutputType.Notice)
                 {
                     irc.SendRaw("NOTICE " + l.Target + " :" + line);
                 }
@@ -585,7 +587,7 @@ namespace Cowbell
                     { }
                     irc.RemoveChannel(l.LineString);
                 }
-                if (l.OutputType == CowbellOutputType.Act)
+                if (l.OutputType == CowbellOutputType.Action)
                 {
                     irc.SendRaw("PRIVMSG " + l.Target + " :" + Convert.ToChar(1) + "ACTION " + line);
                 }
@@ -599,16 +601,16 @@ namespace Cowbell
                 {
                     Process.Start(Path.Combine(AppDir, "cbc.exe"), "restart");
                 }
-                if (l.OutputType == CowbellOutputType.Log)
+                if (l.OutputType == CowbellOutputType.Debug)
                 {
                     Log(l.LineString);
                 }
 
-                if (Debug && l.OutputType == CowbellOutputType.Log)
+                if (Debug && l.OutputType == CowbellOutputType.Debug)
                 {
                     irc.Say(l.Target, "***DEBUG:" + l.LineString);
                 }
-                if (l.OutputType == CowbellOutputType.CheckInbox)
+                if (l.OutputType == CowbellOutputType.LoadPlugin)
                 {
                     ProcessInbox();
                 }
@@ -691,13 +693,13 @@ namespace Cowbell
                 // Some user joined our channel
                 Users.UserJoinedChannel(e.Nick, e.Target);
 
-                CowbellEventValues cev = EventValues(e.Nick, e.Target, CowbellEvents.UserJoinedChannel);
+                CowbellEventValues cev = EventValues(e.Nick, e.Target, CowbellEvents.Join);
                 InvokePlugins(cev);
             }
             if (e.EventType == IRCClient.IrcEventType.UserJoinedChannelMe)
             {
                 BotInfo.Channels.Add(e.Target);
-                CowbellEventValues cev = EventValues(e.Nick, e.Target, CowbellEvents.MeJoinedChannel);
+                CowbellEventValues cev = EventValues(e.Nick, e.Target, CowbellEvents.BotJoin);
                 InvokePlugins(cev);
             }
 
@@ -937,7 +939,7 @@ namespace Cowbell
                 throw new Exception("Unable to load config.xml: " + ex.Message + "\r\n" + ex.StackTrace);
             }
 
-            CowbellEventValues cev = EventValues(string.Empty, string.Empty, CowbellEvents.BotStart);
+            CowbellEventValues cev = EventValues(string.Empty, string.Empty, CowbellEvents.Startup);
             InvokePlugins(cev);
 
             InboxProcessor.Start();

@@ -76,8 +76,8 @@ namespace NetDiag
                 // afterwards, so later reads never add duplicates.
                 if (CommandList.Count == 0)
                 {
-                    CommandList.Add(new CowbellCommandDefinition("ping", "{cc}ping hostname/ip [count]", CowbellUserLevel.EVERYONE));
-                    CommandList.Add(new CowbellCommandDefinition("nslookup", "{cc}nslookup hostname/ip [recordtype]", CowbellUserLevel.EVERYONE));
+                    CommandList.Add(new CowbellCommandDefinition("ping", "{cc}ping hostname/ip [count]", CowbellUserLevel.User));
+                    CommandList.Add(new CowbellCommandDefinition("nslookup", "{cc}nslookup hostname/ip [recordtype]", CowbellUserLevel.User));
                 }
                 return CommandList;
             }
@@ -89,7 +89,7 @@ namespace NetDiag
             {
                 // The plugin subscribes only to IRC command events, which is why IrcEvent checks
                 // for just this type.
-                return CowbellEvents.ON_IRC_COMMAND;
+                return CowbellEvents.Command;
             }
         }
 
@@ -100,7 +100,7 @@ namespace NetDiag
         public CowbellOutput IrcEvent(CowbellEventValues Data)
         {
             CowbellOutput Output = new CowbellOutput();
-            if (Data.EventType == CowbellEvents.ON_IRC_COMMAND)
+            if (Data.EventType == CowbellEvents.Command)
             {
                 if (Data.EventData[0].ToLower() == "nslookup")
                 {
@@ -125,11 +125,11 @@ namespace NetDiag
 
                                 // A successful result goes to the channel, while the failure
                                 // message goes to the reply target.
-                                Output.Lines.Add(new CowbellOutputLine("IP Address(es) for " + Data.EventData[1] + ": " + Addrtxt, Data.Channel, CowbellOutputType.NORMAL));
+                                Output.Lines.Add(new CowbellOutputLine("IP Address(es) for " + Data.EventData[1] + ": " + Addrtxt, Data.Channel, CowbellOutputType.Message));
                             }
                             catch
                             {
-                                Output.Lines.Add(new CowbellOutputLine("I couldn't find any information about " + Data.EventData[1], Data.ReplyTarget, CowbellOutputType.NORMAL));
+                                Output.Lines.Add(new CowbellOutputLine("I couldn't find any information about " + Data.EventData[1], Data.ReplyTarget, CowbellOutputType.Message));
                             }
                         }
                         else
@@ -139,11 +139,11 @@ namespace NetDiag
                                 // This resolves the address back to a host entry, and only its
                                 // primary host name is reported.
                                 System.Net.IPHostEntry HostInfo = System.Net.Dns.GetHostEntry(Data.EventData[1]);
-                                Output.Lines.Add(new CowbellOutputLine("Hostname for " + Data.EventData[1] + ": " + HostInfo.HostName, Data.Channel, CowbellOutputType.NORMAL));
+                                Output.Lines.Add(new CowbellOutputLine("Hostname for " + Data.EventData[1] + ": " + HostInfo.HostName, Data.Channel, CowbellOutputType.Message));
                             }
                             catch
                             {
-                                Output.Lines.Add(new CowbellOutputLine("I couldn't find any information about " + Data.EventData[1], Data.ReplyTarget, CowbellOutputType.NORMAL));
+                                Output.Lines.Add(new CowbellOutputLine("I couldn't find any information about " + Data.EventData[1], Data.ReplyTarget, CowbellOutputType.Message));
                             }
                         }
                     }
@@ -200,11 +200,11 @@ namespace NetDiag
 
                             // The average is floored. For example, 4 pings totalling 103 ms give
                             // 25.75, which is reported as 25 ms.
-                            Output.Lines.Add(new CowbellOutputLine("Ping Response for " + CleansedURL + ": " + Status + "; Avg Roundtrip: " + Math.Floor((double)TotalTime / (double)PingCount) + "ms; Packets returned " + PacketCount + " of " + PingCount, Data.ReplyTarget, CowbellOutputType.NORMAL));
+                            Output.Lines.Add(new CowbellOutputLine("Ping Response for " + CleansedURL + ": " + Status + "; Avg Roundtrip: " + Math.Floor((double)TotalTime / (double)PingCount) + "ms; Packets returned " + PacketCount + " of " + PingCount, Data.ReplyTarget, CowbellOutputType.Message));
                         }
                         catch (Exception Ex)
                         {
-                            Output.Lines.Add(new CowbellOutputLine("Error (" + CleansedURL + "): " + Ex.Message, Data.ReplyTarget, CowbellOutputType.NORMAL));
+                            Output.Lines.Add(new CowbellOutputLine("Error (" + CleansedURL + "): " + Ex.Message, Data.ReplyTarget, CowbellOutputType.Message));
                         }
                     }
                 }

@@ -74,11 +74,11 @@ namespace PrivateMessages
             {
                 if (CommandList.Count == 0)
                 {
-                    CommandList.Add(new CowbellCommandDefinition("pmsend", "Send a private message to a user", CowbellUserLevel.Voiced));
-                    CommandList.Add(new CowbellCommandDefinition("pmread", "Read any unread messages (pass 'all' as parameter to mark all messages as read)", CowbellUserLevel.Voiced));
-                    CommandList.Add(new CowbellCommandDefinition("pmlist", "Read all your messages", CowbellUserLevel.Voiced));
-                    CommandList.Add(new CowbellCommandDefinition("pmforward", "Forward messages on to other users or email addresses", CowbellUserLevel.Voiced));
-                    CommandList.Add(new CowbellCommandDefinition("pmsearch", "Search your message inbox for a particular word or phrase", CowbellUserLevel.Voiced));
+                    CommandList.Add(new CowbellCommandDefinition("pmsend", "Send a private message to a user", CowbellUserLevel.Voice));
+                    CommandList.Add(new CowbellCommandDefinition("pmread", "Read any unread messages (pass 'all' as parameter to mark all messages as read)", CowbellUserLevel.Voice));
+                    CommandList.Add(new CowbellCommandDefinition("pmlist", "Read all your messages", CowbellUserLevel.Voice));
+                    CommandList.Add(new CowbellCommandDefinition("pmforward", "Forward messages on to other users or email addresses", CowbellUserLevel.Voice));
+                    CommandList.Add(new CowbellCommandDefinition("pmsearch", "Search your message inbox for a particular word or phrase", CowbellUserLevel.Voice));
                 }
                 return CommandList;
             }
@@ -89,10 +89,10 @@ namespace PrivateMessages
             get
             {
                 return
-                    CowbellEvents.CowbellPluginLoaded | 
-                    CowbellEvents.CowbellUserJoin |
-                    CowbellEvents.IrcCommand |
-                    CowbellEvents.IrcCommandResponse;
+                    CowbellEvents.Startup | 
+                    CowbellEvents.Join |
+                    CowbellEvents.Command |
+                    CowbellEvents.Config;
             }
         }
 
@@ -107,19 +107,19 @@ namespace PrivateMessages
 
             try
             {
-                if (cev.EventType == CowbellEvents.IrcCommandResponse)
+                if (cev.EventType == CowbellEvents.Config)
                 {
                     if (cev.EventData[0].ToLower() == "pmsmtp")
                     {
                         if (cev.EventData.Count > 1)
                         {
                             CBUtility.ConfigManager.SetValue("SMTP", cev.EventData[1]);
-                            cow.Lines.Add(new CowbellOutputLine("SMTP Server set to: " + CBUtility.ConfigManager.GetValue("SMTP"), cev.ReplyTarget, CowbellOutputType.Info));
+                            cow.Lines.Add(new CowbellOutputLine("SMTP Server set to: " + CBUtility.ConfigManager.GetValue("SMTP"), cev.ReplyTarget, CowbellOutputType.Notice));
                             this.SMTP = cev.EventData[1];
                         }
                         else
                         {
-                            cow.Lines.Add(new CowbellOutputLine("SMTP Server: " + CBUtility.ConfigManager.GetValue("SMTP"), cev.ReplyTarget, CowbellOutputType.Info));
+                            cow.Lines.Add(new CowbellOutputLine("SMTP Server: " + CBUtility.ConfigManager.GetValue("SMTP"), cev.ReplyTarget, CowbellOutputType.Notice));
                         }
                     }
 
@@ -128,17 +128,17 @@ namespace PrivateMessages
                         if (cev.EventData.Count > 1)
                         {
                             CBUtility.ConfigManager.SetValue("SMTPFrom", cev.EventData[1]);
-                            cow.Lines.Add(new CowbellOutputLine("SMTP From Address set to: " + CBUtility.ConfigManager.GetValue("SMTPFrom"), cev.ReplyTarget, CowbellOutputType.Info));
+                            cow.Lines.Add(new CowbellOutputLine("SMTP From Address set to: " + CBUtility.ConfigManager.GetValue("SMTPFrom"), cev.ReplyTarget, CowbellOutputType.Notice));
                             this.SMTPFrom = cev.EventData[1];
                         }
                         else
                         {
-                            cow.Lines.Add(new CowbellOutputLine("SMTP From: " + CBUtility.ConfigManager.GetValue("SMTPFrom"), cev.ReplyTarget, CowbellOutputType.Info));
+                            cow.Lines.Add(new CowbellOutputLine("SMTP From: " + CBUtility.ConfigManager.GetValue("SMTPFrom"), cev.ReplyTarget, CowbellOutputType.Notice));
                         }
                     }
                 }
 
-                if (cev.EventType == CowbellEvents.CowbellPluginLoaded)
+                if (cev.EventType == CowbellEvents.Startup)
                 {
                     // SET ANY CONFIGS ON THIS EVENT
                     this.SMTP = CBUtility.ConfigManager.GetValue("SMTP");
@@ -154,7 +154,7 @@ namespace PrivateMessages
                     }
                 }
 
-                if (cev.EventType == CowbellEvents.IrcCommand)
+                if (cev.EventType == CowbellEvents.Command)
                 {
                     if (cev.EventData[0] == "pmsearch")
                     {
@@ -177,20 +177,20 @@ namespace PrivateMessages
                                 line += dr["msg_data"].ToString();
                             }
 
-                            cow.Lines.Add(new CowbellOutputLine(line.ToString(), cev.Nick, CowbellOutputType.Public));
+                            cow.Lines.Add(new CowbellOutputLine(line.ToString(), cev.Nick, CowbellOutputType.Message));
 
                             index++;
                             if (index >= 15 && dt.Rows.Count > 15)
                             {
-                                cow.Lines.Add(new CowbellOutputLine("...and " + (dt.Rows.Count - 15) + " more", cev.Nick, CowbellOutputType.Public));
+                                cow.Lines.Add(new CowbellOutputLine("...and " + (dt.Rows.Count - 15) + " more", cev.Nick, CowbellOutputType.Message));
                                 break;
                             }
                         }
 
                         if (cow.Lines.Count > 0)
                         {
-                            cow.Lines.Insert(0, new CowbellOutputLine("--------------------------", cev.Nick, CowbellOutputType.Public));
-                            cow.Lines.Insert(0, new CowbellOutputLine("ID    From         Message", cev.Nick, CowbellOutputType.Public));
+                            cow.Lines.Insert(0, new CowbellOutputLine("--------------------------", cev.Nick, CowbellOutputType.Message));
+                            cow.Lines.Insert(0, new CowbellOutputLine("ID    From         Message", cev.Nick, CowbellOutputType.Message));
                         }
                     }
 
@@ -229,26 +229,26 @@ namespace PrivateMessages
                                     {
                                         line += dr["msg_data"].ToString();
                                     }
-                                    cow.Lines.Add(new CowbellOutputLine(line.ToString(), cev.Nick, CowbellOutputType.Public));
+                                    cow.Lines.Add(new CowbellOutputLine(line.ToString(), cev.Nick, CowbellOutputType.Message));
                                 }
 
                                 i++;
                                 if (i >= 15 && dt.Rows.Count > 15)
                                 {
-                                    cow.Lines.Add(new CowbellOutputLine("...and " + (dt.Rows.Count - 15) + " more", cev.Nick, CowbellOutputType.Public));
+                                    cow.Lines.Add(new CowbellOutputLine("...and " + (dt.Rows.Count - 15) + " more", cev.Nick, CowbellOutputType.Message));
                                     break;
                                 }
                             }
 
                             if (cow.Lines.Count > 0)
                             {
-                                cow.Lines.Insert(0, new CowbellOutputLine("--------------------------", cev.Nick, CowbellOutputType.Public));
-                                cow.Lines.Insert(0, new CowbellOutputLine("ID    From         Message", cev.Nick, CowbellOutputType.Public));
+                                cow.Lines.Insert(0, new CowbellOutputLine("--------------------------", cev.Nick, CowbellOutputType.Message));
+                                cow.Lines.Insert(0, new CowbellOutputLine("ID    From         Message", cev.Nick, CowbellOutputType.Message));
 
                             }
                             else
                             {
-                                cow.Lines.Add(new CowbellOutputLine("You have no unread messages.  Try " + cev.CommandCharacter + "pmlist to read previously read messages.", cev.Nick, CowbellOutputType.Public));
+                                cow.Lines.Add(new CowbellOutputLine("You have no unread messages.  Try " + cev.CommandCharacter + "pmlist to read previously read messages.", cev.Nick, CowbellOutputType.Message));
                             }
                         }
                         else if (cev.EventData.Count == 2)
@@ -265,7 +265,7 @@ namespace PrivateMessages
 
                                 this.CBUtility.StorageManager.SaveRecords("private_messages", dt2);
 
-                                cow.Lines.Add(new CowbellOutputLine("Your messages have been marked as read.  Use " + cev.CommandCharacter + "pmlist or " + cev.CommandCharacter + "pmsearch to accesss them.", cev.Nick, CowbellOutputType.Public));
+                                cow.Lines.Add(new CowbellOutputLine("Your messages have been marked as read.  Use " + cev.CommandCharacter + "pmlist or " + cev.CommandCharacter + "pmsearch to accesss them.", cev.Nick, CowbellOutputType.Message));
 
                             }
                             else
@@ -275,8 +275,8 @@ namespace PrivateMessages
                                 DataTable dt2 = this.CBUtility.StorageManager.GetRecords("private_messages", " msg_to = '" + EscapeValue(cev.Nick.ToLower()) + "' AND msg_id = " + msgId);
                                 foreach (DataRow dr in dt2.Rows)
                                 {
-                                    cow.Lines.Add(new CowbellOutputLine("From: " + dr["msg_from"].ToString() + " on: " + dr["msg_date"].ToString(), cev.Nick, CowbellOutputType.Public));
-                                    cow.Lines.Add(new CowbellOutputLine(dr["msg_data"].ToString(), cev.Nick, CowbellOutputType.Public));
+                                    cow.Lines.Add(new CowbellOutputLine("From: " + dr["msg_from"].ToString() + " on: " + dr["msg_date"].ToString(), cev.Nick, CowbellOutputType.Message));
+                                    cow.Lines.Add(new CowbellOutputLine(dr["msg_data"].ToString(), cev.Nick, CowbellOutputType.Message));
                                     dr["msg_read"] = 1;
                                     break;
                                 }
@@ -285,7 +285,7 @@ namespace PrivateMessages
                         }
                     }
 
-                    if (cev.EventType == CowbellEvents.IrcCommand && cev.EventData[0] == "pmforward" && cev.EventData.Count > 1)
+                    if (cev.EventType == CowbellEvents.Command && cev.EventData[0] == "pmforward" && cev.EventData.Count > 1)
                     {
                         string[] data = cev.EventData[1].Split(new char[] { ' ' }, 2);
 
@@ -319,16 +319,16 @@ namespace PrivateMessages
                                     SmtpClient client = new SmtpClient(SMTP);
                                     client.Send(mail);
 
-                                    cow.Lines.Add(new CowbellOutputLine("Your message has been forwarded to " + data[1], cev.ReplyTarget, CowbellOutputType.Info));
+                                    cow.Lines.Add(new CowbellOutputLine("Your message has been forwarded to " + data[1], cev.ReplyTarget, CowbellOutputType.Notice));
                                 }
                                 catch (Exception ex)
                                 {
-                                    cow.Lines.Add(new CowbellOutputLine("Your message has not been forwarded to " + data[1] + " because: " + ex.Message, cev.ReplyTarget, CowbellOutputType.Info));
+                                    cow.Lines.Add(new CowbellOutputLine("Your message has not been forwarded to " + data[1] + " because: " + ex.Message, cev.ReplyTarget, CowbellOutputType.Notice));
                                 }
                             }
                             else
                             {
-                                cow.Lines.Add(new CowbellOutputLine("A controller must first set the SMTP server before you can forward messages to email addreses.", cev.ReplyTarget, CowbellOutputType.Info));
+                                cow.Lines.Add(new CowbellOutputLine("A controller must first set the SMTP server before you can forward messages to email addreses.", cev.ReplyTarget, CowbellOutputType.Notice));
                             }
                         }
                         else if (data.Length > 1 && !data[1].Contains('@'))
@@ -340,12 +340,12 @@ namespace PrivateMessages
                             this.CBUtility.StorageManager.SaveRecords("private_messages", dtRecords);
                             Messages.Add(new PM(data[1].ToLower(), umessage, fromuser, cev.Channel));
 
-                            cow.Lines.Add(new CowbellOutputLine("Your private message has been forwarded.", cev.Nick, CowbellOutputType.Public));
-                            cow.Lines.Add(new CowbellOutputLine("You have a new private message from " + cev.Nick + ".  Use " + cev.CommandCharacter + "pmread or " + cev.CommandCharacter + "pmlist to view it.", data[1], CowbellOutputType.Public));
+                            cow.Lines.Add(new CowbellOutputLine("Your private message has been forwarded.", cev.Nick, CowbellOutputType.Message));
+                            cow.Lines.Add(new CowbellOutputLine("You have a new private message from " + cev.Nick + ".  Use " + cev.CommandCharacter + "pmread or " + cev.CommandCharacter + "pmlist to view it.", data[1], CowbellOutputType.Message));
                         }
                     }
 
-                    if (cev.EventType == CowbellEvents.IrcCommand && cev.EventData[0] == "pmsend" && cev.EventData.Count > 1)
+                    if (cev.EventType == CowbellEvents.Command && cev.EventData[0] == "pmsend" && cev.EventData.Count > 1)
                     {                
                         string[] data = cev.EventData[1].Split(new char[] { ' ' }, 2);
 
@@ -364,12 +364,12 @@ namespace PrivateMessages
                         dtRecords.Rows.Add("0", toUser.ToLower(), cev.Nick, cev.Channel, message, System.DateTime.Now, false, false);
                         this.CBUtility.StorageManager.SaveRecords("private_messages", dtRecords);
                             
-                        cow.Lines.Add(new CowbellOutputLine("Your private message has been recorded.", cev.Nick, CowbellOutputType.Public));
-                        cow.Lines.Add(new CowbellOutputLine("You have a new private message from " + cev.Nick + ".  Use " + cev.CommandCharacter + "pmread or " + cev.CommandCharacter + "pmlist to view it.", toUser, CowbellOutputType.Public));
+                        cow.Lines.Add(new CowbellOutputLine("Your private message has been recorded.", cev.Nick, CowbellOutputType.Message));
+                        cow.Lines.Add(new CowbellOutputLine("You have a new private message from " + cev.Nick + ".  Use " + cev.CommandCharacter + "pmread or " + cev.CommandCharacter + "pmlist to view it.", toUser, CowbellOutputType.Message));
                     }
                 }
 
-                if (cev.EventType == CowbellEvents.CowbellUserJoin)
+                if (cev.EventType == CowbellEvents.Join)
                 {
                     int i = 0;
                     foreach (PM pm in Messages)
@@ -384,7 +384,7 @@ namespace PrivateMessages
                     }
                     if (i > 0)
                     {
-                        cow.Lines.Add(new CowbellOutputLine("You have a new private messages. Use !pmread to view them.", cev.Nick, CowbellOutputType.Public));
+                        cow.Lines.Add(new CowbellOutputLine("You have a new private messages. Use !pmread to view them.", cev.Nick, CowbellOutputType.Message));
                     }
                 }
             }

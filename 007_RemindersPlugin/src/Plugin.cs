@@ -116,9 +116,9 @@ namespace RemindersPlugin
             {
                 if (CommandList.Count == 0)
                 {
-                    CommandList.Add(new CowbellCommandDefinition("remind", "Set a reminder: {cc}remind <time> <message>", CowbellUserLevel.RegisteredUser));
-                    CommandList.Add(new CowbellCommandDefinition("time", "Outputs the current time.", CowbellUserLevel.RegisteredUser));
-                    CommandList.Add(new CowbellCommandDefinition("remindstats", "Outputs some statistics about reminders", CowbellUserLevel.Moderator));
+                    CommandList.Add(new CowbellCommandDefinition("remind", "Set a reminder: {cc}remind <time> <message>", CowbellUserLevel.User));
+                    CommandList.Add(new CowbellCommandDefinition("time", "Outputs the current time.", CowbellUserLevel.User));
+                    CommandList.Add(new CowbellCommandDefinition("remindstats", "Outputs some statistics about reminders", CowbellUserLevel.Manager));
                 }
                 return CommandList;
             }
@@ -130,7 +130,7 @@ namespace RemindersPlugin
             {
                 // PROPAGATE triggers loading from storage, TICK fires due reminders, and PRIVMSG
                 // and USERLEFT drive the repeat queues.
-                return (CowbellEvents.COMMAND | CowbellEvents.USERLEFT | CowbellEvents.TICK | CowbellEvents.PROPAGATE | CowbellEvents.PRIVMSG);
+                return (CowbellEvents.Command | CowbellEvents.Part | CowbellEvents.Timer | CowbellEvents.Startup | CowbellEvents.PrivMsg);
             }
         }
 
@@ -144,7 +144,7 @@ namespace RemindersPlugin
             if (cev.User != null)
                 ChNick = cev.Channel.ToLower() + "." + cev.User.Nick.ToLower();
 
-            if (cev.EventType == CowbellEvents.PROPAGATE)
+            if (cev.EventType == CowbellEvents.Startup)
             {
                 // restore reminders from storage:
                 DataTable dt = CBUtility.StorageManager.GetRecords("reminders");
@@ -154,7 +154,7 @@ namespace RemindersPlugin
                     // left in storage.
                     if (System.DateTime.Now < System.DateTime.Parse(dr["rem_time"].ToString()))
                     {
-                        mylines.Lines.Add(new CowbellOutputLine("Loading reminder from database: " + dr["rem_id"].ToString(), "", CowbellOutputType.DEBUG));
+                        mylines.Lines.Add(new CowbellOutputLine("Loading reminder from database: " + dr["rem_id"].ToString(), "", CowbellOutputType.Debug));
                         // The user is rebuilt from the nick alone, and Private is always false for
                         // restored reminders.
                         Reminders.Add(new Reminder(Convert.ToInt32(dr["rem_id"].ToString()), System.DateTime.Parse(dr["rem_time"].ToString()), new CowbellUser(dr["rem_user"].ToString()), dr["rem_reminder"].ToString(), false, dr["rem_channel"].ToString()));
@@ -162,7 +162,7 @@ namespace RemindersPlugin
                 }
             }
 
-            if (cev.EventType == CowbellEvents.TICK)
+            if (cev.EventType == CowbellEvents.Timer)
             {
                 foreach (Reminder r in Reminders)
                 {
@@ -174,7 +174,7 @@ namespace RemindersPlugin
                         // ChNick is rebuilt here because the activity check below must use the
                         // reminded user's channel and nick, not the user who raised the event.
                         ChNick = r.Channel.ToLower() + "." + r.User.Nick.ToLower();
-                        mylines.Lines.Add(new CowbellOutputLine("\x02Attention:\x02 " + r.User.Nick + ": " + r.RemindString, r.Channel, CowbellOutputType.PUBLIC));
+                        mylines.Lines.Add(new CowbellOutputLine("\x02Attention:\x02 " + r.User.Nick + ": " + r.RemindString, r.Channel, CowbellOutputType.Message));
                         remind.Add(r);
 
                         // The nick list is compared case-insensitively, so a user whose nick
@@ -182,7 +182,7 @@ namespace RemindersPlugin
                         if (!(CBUtility.UserManager.GetNickList(r.Channel).Contains(r.User.Nick, new LowerCaseComparer())))
                         {
                             NotPresentReminders.Add(r);
-                            mylines.Lines.Add(new CowbellOutputLine("This event will occur again when " + r.User.Nick + " is present.", r.Channel, CowbellOutputType.PUBLIC));
+                            mylines.Lines.Add(new CowbellOutputLine("This event will occur again when " + r.User.Nick + " is present.", r.Channel, CowbellOutputType.Message));
                         }
 
                         // A user with no recorded activity is never queued for an activity repeat;
@@ -193,14 +193,14 @@ namespace RemindersPlugin
                             if (diff.TotalMinutes > 30)
                             {
                                 NotActiveReminders.Add(r);
-                                mylines.Lines.Add(new CowbellOutputLine("This event will occur again when " + r.User.Nick + " is active.", r.Channel, CowbellOutputType.PUBLIC));
+                                mylines.Lines.Add(new CowbellOutputLine("This event will occur again when " + r.User.Nick + " is active.", r.Channel, CowbellOutputType.Message));
                             }
                         }
                     }
                 }
             }
 
-            if (cev.EventType == CowbellEvents.PRIVMSG)
+            if (cev.EventType == CowbellEvents.PrivMsg)
             {
                 // The key is lowercased so it matches the lowercased ChNick used by the tick
                 // check.
@@ -221,7 +221,7 @@ namespace RemindersPlugin
                     // elsewhere.
                     if (r.User.Nick == cev.Nick)
                     {
-                        mylines.Lines.Add(new CowbellOutputLine("\x02Attention:\x02 " + r.User.Nick + ": " + r.RemindString, r.Channel, CowbellOutputType.PUBLIC));
+                        mylines.Lines.Add(new CowbellOutputLine("\x02Attention:\x02 " + r.User.Nick + ": " + r.RemindString, r.Channel, CowbellOutputType.Message));
                         InactiveReminds.Add(r);
                     }
                 }
@@ -233,14 +233,14 @@ namespace RemindersPlugin
             }
             
 
-            if (cev.EventType == CowbellEvents.USERLEFT)
+            if (cev.EventType == CowbellEvents.Part)
             {
                 List<Reminder> PresenceReminds = new List<Reminder>();
                 foreach (Reminder r in NotPresentReminders)
                 {
                     if (r.User.Nick.ToLower() == cev.Nick.ToLower())
                     {
-                        mylines.Lines.Add(new CowbellOutputLine("\x02Attention:\x02 " + r.User.Nick + ": " + r.RemindString, r.Channel, CowbellOutputType.PUBLIC));
+                        mylines.Lines.Add(new CowbellOutputLine("\x02Attention:\x02 " + r.User.Nick + ": " + r.RemindString, r.Channel, CowbellOutputType.Message));
                         PresenceReminds.Add(r);
                     }
                 }
@@ -257,22 +257,22 @@ namespace RemindersPlugin
                 }
             }
 
-            if (cev.EventType == CowbellEvents.COMMAND)
+            if (cev.EventType == CowbellEvents.Command)
             {
                 if (cev.EventData[0].ToLower() == "time")
                 {
-                    mylines.Lines.Add(new CowbellOutputLine("The current time is " + System.DateTime.Now, cev.ReplyTarget, CowbellOutputType.PUBLIC));
+                    mylines.Lines.Add(new CowbellOutputLine("The current time is " + System.DateTime.Now, cev.ReplyTarget, CowbellOutputType.Message));
                 }
 
                 if (cev.EventData[0].ToLower() == "remindstats")
                 {
-                    mylines.Lines.Add(new CowbellOutputLine("There are " + Reminders.Count  +" reminders currently pending.", cev.ReplyTarget, CowbellOutputType.PUBLIC));
+                    mylines.Lines.Add(new CowbellOutputLine("There are " + Reminders.Count  +" reminders currently pending.", cev.ReplyTarget, CowbellOutputType.Message));
                     // Sorted ascending and cut off after the first item, so only the earliest
                     // pending reminder is reported. When the list is empty, only the count line is
                     // output.
                     foreach (Reminder r in from entry in Reminders orderby entry.RemindTime ascending select entry)
                     {
-                        mylines.Lines.Add(new CowbellOutputLine("The next reminder is set for " + r.RemindTime.ToString() + ", directed at " + r.User.Nick, cev.ReplyTarget, CowbellOutputType.PUBLIC));
+                        mylines.Lines.Add(new CowbellOutputLine("The next reminder is set for " + r.RemindTime.ToString() + ", directed at " + r.User.Nick, cev.ReplyTarget, CowbellOutputType.Message));
                         break;
                     }
                 }
@@ -345,7 +345,7 @@ namespace RemindersPlugin
                         // match again, so it stays in the pending list until restart, when
                         // PROPAGATE skips it.
                         Reminders.Add(new Reminder(0,tm,cev.User, thing, false, cev.Channel));
-                        mylines.Lines.Add(new CowbellOutputLine("Reminder set for " + tm.ToString(), cev.Channel, CowbellOutputType.PUBLIC));
+                        mylines.Lines.Add(new CowbellOutputLine("Reminder set for " + tm.ToString(), cev.Channel, CowbellOutputType.Message));
 
                         // save to storage
                         DataTable dt = CBUtility.StorageManager.GetSchema("reminders");
@@ -355,7 +355,7 @@ namespace RemindersPlugin
                         CBUtility.StorageManager.SaveRecords("reminders", dt);
                     }
                     else
-                        mylines.Lines.Add(new CowbellOutputLine("Unable to parse date.", cev.Channel, CowbellOutputType.PUBLIC));
+                        mylines.Lines.Add(new CowbellOutputLine("Unable to parse date.", cev.Channel, CowbellOutputType.Message));
                 }
             }
 

@@ -72,7 +72,7 @@ namespace WeatherForecast
                 // without adding duplicates.
                 if (Settings.Count == 0)
                 {
-                    Settings.Add(new CowbellPluginSetting("mylocation", "", "Set your default location for weather.", CowbellUserLevel.Operators));
+                    Settings.Add(new CowbellPluginSetting("mylocation", "", "Set your default location for weather.", CowbellUserLevel.Operator));
                 }
 
                 return Settings;
@@ -88,7 +88,7 @@ namespace WeatherForecast
                 // The command list is filled on first read only, for the same reason.
                 if (CommandList.Count == 0)
                 {
-                    CommandList.Add(new CowbellCommandDefinition("weather", "", CowbellUserLevel.Operators));
+                    CommandList.Add(new CowbellCommandDefinition("weather", "", CowbellUserLevel.Operator));
                 }
 
                 return CommandList;
@@ -98,7 +98,7 @@ namespace WeatherForecast
         public CowbellEvents HandleEvents
         {
             // Only these two event kinds reach IrcEvent; both are handled there.
-            get { return CowbellEvents.GeneralCommands | CowbellEvents.ConfigSettings; }
+            get { return CowbellEvents.Command | CowbellEvents.Config; }
         }
         #endregion
         #region Custom Code
@@ -130,7 +130,7 @@ namespace WeatherForecast
         {
             CowbellOutput opOut = new CowbellOutput();
 
-            if (Data.EventType == CowbellEvents.ConfigSettings)
+            if (Data.EventType == CowbellEvents.Config)
             {
                 // The setting name is compared case-insensitively, while the weather command below
                 // needs an exact lowercase match.
@@ -141,15 +141,15 @@ namespace WeatherForecast
                     if (Data.EventData.Count > 1)
                     {
                         CBUtility.ConfigManager.SetValue(Data.Nick + ".location", Data.EventData[1]);
-                        opOut.Lines.Add(new CowbellOutputLine("Your current location is now set to " + Data.EventData[1], Data.ReplyTarget, CowbellOutputType.NOTICE));
+                        opOut.Lines.Add(new CowbellOutputLine("Your current location is now set to " + Data.EventData[1], Data.ReplyTarget, CowbellOutputType.Notice));
                     }
                     else
                     {
-                        opOut.Lines.Add(new CowbellOutputLine("Your current location is set to " + CBUtility.ConfigManager.GetValue(Data.Nick + ".location"), Data.ReplyTarget, CowbellOutputType.NOTICE));
+                        opOut.Lines.Add(new CowbellOutputLine("Your current location is set to " + CBUtility.ConfigManager.GetValue(Data.Nick + ".location"), Data.ReplyTarget, CowbellOutputType.Notice));
                     }
                 }
             }
-            if (Data.EventType == CowbellEvents.GeneralCommands)
+            if (Data.EventType == CowbellEvents.Command)
             {
                 if (Data.EventData[0] == "weather")
                 {
@@ -169,7 +169,7 @@ namespace WeatherForecast
                             {
                                 // Returns early with a notice rather than calling the service with
                                 // no location.
-                                opOut.Lines.Add(new CowbellOutputLine("You must use !set mylocation to set a location first.", Data.ReplyTarget, CowbellOutputType.NOTICE));
+                                opOut.Lines.Add(new CowbellOutputLine("You must use !set mylocation to set a location first.", Data.ReplyTarget, CowbellOutputType.Notice));
                                 return opOut;
                             }
                         }
@@ -219,11 +219,11 @@ namespace WeatherForecast
                             ret += "Low " + LowC + "C / High " + HighC + "C - " + Condition.Attributes["data"].Value + "; ";
                         }
 
-                        opOut.Lines.Add(new CowbellOutputLine(ret, Data.ReplyTarget, CowbellOutputType.NOTICE));
+                        opOut.Lines.Add(new CowbellOutputLine(ret, Data.ReplyTarget, CowbellOutputType.Notice));
                     }
                     catch
                     {
-                        opOut.Lines.Add(new CowbellOutputLine("Unable to query for weather forecast.", Data.ReplyTarget, CowbellOutputType.NOTICE));
+                        opOut.Lines.Add(new CowbellOutputLine("Unable to query for weather forecast.", Data.ReplyTarget, CowbellOutputType.Notice));
                     }
                 }
             }

@@ -44,7 +44,7 @@ namespace Plugin
                 {
                     // The command is registered on first read only, so repeated reads return the
                     // same single entry.
-                    CommandList.Add(new CowbellCommandDefinition("search", "", CowbellUserLevel.AnyUser));
+                    CommandList.Add(new CowbellCommandDefinition("search", "", CowbellUserLevel.User));
                 }
                 return CommandList;
             }
@@ -54,7 +54,7 @@ namespace Plugin
         {
             // Only command events are requested, which matches the single event type checked in
             // IrcEvent.
-            get { return CowbellEvents.CommandIssued; }
+            get { return CowbellEvents.Command; }
         }
         #endregion
 
@@ -87,7 +87,7 @@ namespace Plugin
         {
             CowbellOutput Result = new CowbellOutput();
 
-            if (Data.EventType == CowbellEvents.CommandIssued)
+            if (Data.EventType == CowbellEvents.Command)
             {
                 // Only a bare "search" plus exactly one term is handled. Any other token count
                 // gets an empty reply rather than an error.
@@ -114,16 +114,16 @@ namespace Plugin
                         // blank line.
                         if (link.Current.Value != "")
                         {
-                            Result.Lines.Add(new CowbellOutputLine(link.Current.Value, Data.ReplyTarget, CowbellOutputType.Echo));
+                            Result.Lines.Add(new CowbellOutputLine(link.Current.Value, Data.ReplyTarget, CowbellOutputType.Message));
                         }
                         else
                         {
-                            Result.Lines.Add(new CowbellOutputLine("I was unable to find anything for you.", Data.ReplyTarget, CowbellOutputType.Echo));
+                            Result.Lines.Add(new CowbellOutputLine("I was unable to find anything for you.", Data.ReplyTarget, CowbellOutputType.Message));
                         }
                     }
                     catch (Exception e)
                     {
-                        Result.Lines.Add(new CowbellOutputLine("An error occurred while searching the internet: " + e.Message, Data.ReplyTarget, CowbellOutputType.Echo));
+                        Result.Lines.Add(new CowbellOutputLine("An error occurred while searching the internet: " + e.Message, Data.ReplyTarget, CowbellOutputType.Message));
                     }
                 }
             }
