@@ -174,7 +174,7 @@ namespace RemindersPlugin
                         // ChNick is rebuilt here because the activity check below must use the
                         // reminded user's channel and nick, not the user who raised the event.
                         ChNick = r.Channel.ToLower() + "." + r.User.Nick.ToLower();
-                        mylines.Lines.Add(new CowbellOutputLine("\x02Attention:\x02 " + r.User.Nick + ": " + r.RemindString, r.Channel, CowbellOutputType.Message));
+                        mylines.Lines.Add(new CowbellOutputLine("\u0002Attention:\x02 " + r.User.Nick + ": " + r.RemindString, r.Channel, CowbellOutputType.Message));
                         remind.Add(r);
 
                         // The nick list is compared case-insensitively, so a user whose nick
@@ -221,7 +221,7 @@ namespace RemindersPlugin
                     // elsewhere.
                     if (r.User.Nick == cev.Nick)
                     {
-                        mylines.Lines.Add(new CowbellOutputLine("\x02Attention:\x02 " + r.User.Nick + ": " + r.RemindString, r.Channel, CowbellOutputType.Message));
+                        mylines.Lines.Add(new CowbellOutputLine("\u0002Attention:\x02 " + r.User.Nick + ": " + r.RemindString, r.Channel, CowbellOutputType.Message));
                         InactiveReminds.Add(r);
                     }
                 }
@@ -240,7 +240,7 @@ namespace RemindersPlugin
                 {
                     if (r.User.Nick.ToLower() == cev.Nick.ToLower())
                     {
-                        mylines.Lines.Add(new CowbellOutputLine("\x02Attention:\x02 " + r.User.Nick + ": " + r.RemindString, r.Channel, CowbellOutputType.Message));
+                        mylines.Lines.Add(new CowbellOutputLine("\u0002Attention:\x02 " + r.User.Nick + ": " + r.RemindString, r.Channel, CowbellOutputType.Message));
                         PresenceReminds.Add(r);
                     }
                 }

@@ -35,14 +35,19 @@ namespace System.ServiceProcess
         }
 
         /// <summary>
-        /// The live process named by the lock file, or 0.
+        /// The process this controller stopped: mono-service removes the lock file before it ends.
+        /// </summary>
+        private int Stopping = 0;
+
+        /// <summary>
+        /// The live process named by the lock file, or the one stopping, or 0.
         /// </summary>
         private int ServicePid()
         {
-            int pid;
+            int pid = Stopping;
             try
             {
-                if (!int.TryParse(File.ReadAllText(LockFile).Trim(), out pid)) return 0;
+                if (File.Exists(LockFile) && !int.TryParse(File.ReadAllText(LockFile).Trim(), out pid)) return 0;
                 string state = File.ReadAllText("/proc/" + pid + "/stat");
                 return state.Substring(state.LastIndexOf(')') + 2, 1) == "Z" ? 0 : pid;
             }
@@ -76,6 +81,7 @@ namespace System.ServiceProcess
             {
                 throw new InvalidOperationException("Cannot stop service " + Name + ": it is not running.");
             }
+            Stopping = pid;
             kill(pid, 15);
         }
 
