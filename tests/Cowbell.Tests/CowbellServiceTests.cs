@@ -86,7 +86,7 @@ namespace Cowbell.Tests
         /// <summary>
         /// Waits, where needed, so that a reminder set now is due before the minute ends.
         /// </summary>
-        public static void AwayFromTheMinutesEnd()
+        internal static void AwayFromTheMinutesEnd()
         {
             if (DateTime.Now.Second > 48) System.Threading.Thread.Sleep((61 - DateTime.Now.Second) * 1000);
         }
