@@ -198,7 +198,7 @@ namespace Brarelor.IRC
             IrcEvent e = new IrcEvent();
             e.Nick = prefix == null ? null : prefix.Split('!')[0];
             e.Target = args.Count > 0 ? args[0] : null;
-            bool me = e.Nick != null && CurrentNick != null && e.Nick.ToLower() == CurrentNick.ToLower();
+            bool me = IsMe(e.Nick);
 
             switch (command)
             {
@@ -216,7 +216,7 @@ namespace Brarelor.IRC
                     break;
                 case "KICK":
                     e.TargetNicks = args.Count > 1 ? args[1] : null;
-                    if (CurrentNick != null && CurrentNick.ToLower() == (e.TargetNicks ?? "").ToLower()) Channels.Remove(e.Target);
+                    if (IsMe(e.TargetNicks)) Channels.Remove(e.Target);
                     Raise(() => { if (OnKick != null) OnKick(this, e); });
                     break;
                 case "NICK":
@@ -255,6 +255,11 @@ namespace Brarelor.IRC
             }
         }
 
+        private bool IsMe(string nick)
+        {
+            return nick != null && CurrentNick != null && nick.ToLower() == CurrentNick.ToLower();
+        }
+
         /// <summary>
         /// Runs an event's handlers; a handler that fails is logged and reading goes on.
         /// </summary>
@@ -273,7 +278,7 @@ namespace Brarelor.IRC
         private void Log(string s)
         {
             if (!LogToFile) return;
-            lock (Channels)
+            lock (this)
             {
                 if (LogFile == null)
                 {
