@@ -15,11 +15,14 @@ namespace Cowbell.Tests
         public void CreateAccountAddsARowOrRefuses()
         {
             string dir = Layout.Copy(6667);
+            CowbellStorageManager storage = new CowbellStorageManager("cowbell", Path.Combine(dir, "Data"));
+            // The copy starts with no accounts, whatever the program folder holds.
+            storage.ExecSql("DELETE FROM accounts");
             Assert.Contains("Account Created.", Layout.Cbc(dir, "create-account", "alice", "secret", "administrator", "alice@example.org"));
             Assert.Contains("Requested value 'wizard' was not found.", Layout.Cbc(dir, "create-account", "bob", "pw", "wizard", "b@x"));
             Assert.Contains("Usage: cbc create-account username password level email", Layout.Cbc(dir, "create-account"));
 
-            DataTable accounts = new CowbellStorageManager("cowbell", Path.Combine(dir, "Data")).GetRecords("accounts");
+            DataTable accounts = storage.GetRecords("accounts");
             Assert.Equal(1, accounts.Rows.Count);
             Assert.Equal("alice", accounts.Rows[0]["acc_name"]);
             Assert.Equal(6L, accounts.Rows[0]["acc_level"]);
