@@ -71,8 +71,10 @@ namespace Plugin
             {
                 System.Net.WebClient client = new System.Net.WebClient();
                 System.IO.Stream stream = client.OpenRead(url);
-                StreamReader sr = new StreamReader(stream);
-                return sr.ReadToEnd();
+                using (StreamReader sr = new StreamReader(stream))
+                {
+                    return sr.ReadToEnd();
+                }
             }
             catch (Exception ex)
             {

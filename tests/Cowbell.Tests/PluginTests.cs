@@ -158,6 +158,8 @@ namespace Cowbell.Tests
             Server.Expect("PRIVMSG #cowbell :https://ngircd.barton.de/", 20);
             Server.Say("plain", "#cowbell", "!search zzzz");
             Server.Expect("PRIVMSG #cowbell :I was unable to find anything for you.", 20);
+            Server.Say("plain", "#cowbell", "!search sqlite database");
+            Server.Expect("PRIVMSG #cowbell :https://www.sqlite.org/", 20);
         }
     }
 }
