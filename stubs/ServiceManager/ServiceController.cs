@@ -1,6 +1,6 @@
-// Stand-in for the Windows service manager, which Linux lacks. It is compiled into cbc in place
-// of the framework's System.ServiceProcess and runs the service with mono-service, keeping the
-// service's process ID in a lock file beside cbc.
+// Stand-in for the Windows service manager, which Linux lacks. It is compiled into cbc and the
+// service in place of the framework's ServiceController and runs the service with mono-service,
+// keeping the service's process ID in a lock file beside cbc.
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
