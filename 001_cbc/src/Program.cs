@@ -49,9 +49,9 @@ namespace cbc
                             CowbellStorageManager storageMgr = new CowbellStorageManager("cowbell", dataPath);
                             DataTable accounts = storageMgr.GetRecords("accounts");
                             // Column order must match the "accounts" table: id, username,
-                            // password, an empty string, creation time, numeric level, email; 0 is
+                            // password hash, an empty string, creation time, numeric level, email; 0 is
                             // passed as the id.
-                            accounts.Rows.Add(new object[] { 0, username, password, "", DateTime.Now, (int)cowbellLevel, email });
+                            accounts.Rows.Add(new object[] { 0, username, CowbellUserManager.HashPassword(password), "", DateTime.Now, (int)cowbellLevel, email });
                             storageMgr.SaveRecords("accounts", accounts);
 
                             Console.WriteLine("Account Created.");

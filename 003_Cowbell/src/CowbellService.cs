@@ -115,6 +115,7 @@ namespace Cowbell
                 }
                 catch (Exception ex)
                 {
+                    if (!QuitMessage.Server.IsBound) return;
                     Log("QuitMessageServer: " + ex);
                 }
             }
@@ -131,15 +132,22 @@ namespace Cowbell
         public void ProcessInbox()
         {
             Thread.Sleep(5000);
-            if (IncomingPlugins.Count == 0) return;
+            string[] incoming;
+            lock (IncomingPlugins)
+            {
+                incoming = IncomingPlugins.ToArray();
+                IncomingPlugins.Clear();
+            }
+            if (incoming.Length == 0) return;
             Log("[Inbox] Beginning Inbox Processing...");
-            foreach (var thing in IncomingPlugins)
+            foreach (var thing in incoming)
             {
                 var file = thing;
                 Log("[Inbox] Processing " + file);
+                ZipFile zip = null;
                 try
                 {
-                    ZipFile zip = new ZipFile(file);
+                    zip = new ZipFile(file);
                     var dlls = zip.SelectEntries("*.dll").ToList();
                     var dll = "";
                     foreach (var part in dlls)
@@ -212,8 +220,11 @@ namespace Cowbell
                 {
                     Log(file + " is not valid.  Deleting file.  " + ex.Message + "\r\n" + ex.StackTrace);
                 }
+                finally
+                {
+                    if (zip != null) zip.Dispose();
+                }
             }
-            IncomingPlugins.Clear();
         }
 
         void irc_OnBeforeJoinChannels(object sender)
@@ -226,7 +237,10 @@ namespace Cowbell
 
         void fsw_Created(object sender, FileSystemEventArgs e)
         {
-            IncomingPlugins.Add(e.FullPath);
+            lock (IncomingPlugins)
+            {
+                IncomingPlugins.Add(e.FullPath);
+            }
         }
 
         /// <summary>
@@ -316,9 +330,12 @@ namespace Cowbell
         
         void irc_OnConnect(object sender)
         {
+            irc.OnDisconnect -= irc_OnDisconnect;
             irc.OnDisconnect += new IRCClient.DisconnectHandler(irc_OnDisconnect);
+            timer.Elapsed -= timer_Elapsed;
             timer.Elapsed += new ElapsedEventHandler(timer_Elapsed);
             timer.Enabled = true;
+            cmds.Elapsed -= cmds_Elapsed;
             cmds.Elapsed += new ElapsedEventHandler(cmds_Elapsed);
             cmds.Enabled = true;
         }
@@ -355,7 +372,7 @@ namespace Cowbell
                     {
                         if (parts.Length > 1)
                         {
-                            if (parts[1][0] == '#')
+                            if (parts[1].StartsWith("#"))
                             {
                                 string[] bits = parts[1].Split(new char[] { ' ' }, 2);
                                 // Command is in channel.
@@ -374,7 +391,7 @@ namespace Cowbell
                                     irc.Say(e.Nick, "You do not have the required privileges to issue that command.");
                                 }
                             }
-                            if (parts[1][0] != '#')
+                            if (!parts[1].StartsWith("#"))
                             {
                                  // Command is not in channel.
                                 var usr = Users.GetUser(e.Nick);
@@ -437,7 +454,7 @@ namespace Cowbell
                             {
                                 foreach (var setting in plugin.PluginSettings)
                                 {
-                                    if (setting.SettingName.ToLower() == parts[0])
+                                    if (setting.SettingName.ToLower() == parts[0].ToLower())
                                     {
                                         if (usr != null)
                                         {
@@ -892,7 +909,7 @@ namespace Cowbell
 
             LoadPlugins();
 
-            DeleteTimer.AutoReset = false;
+            DeleteTimer.AutoReset = true;
             DeleteTimer.Interval = 30000;
 
             DeleteTimer.Elapsed += new ElapsedEventHandler(DeleteTimer_Elapsed);
@@ -949,12 +966,13 @@ namespace Cowbell
 
         private void DeleteTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            foreach (var f in FilesToDelete)
+            foreach (var f in FilesToDelete.ToArray())
             {
                 Log("[Delete] Deleting " + f);
                 try
                 {
                     File.Delete(f);
+                    FilesToDelete.Remove(f);
                 }
                 catch (Exception ex)
                 {
@@ -985,6 +1003,7 @@ namespace Cowbell
             catch
             { }
 
+            QuitMessage.Stop();
             Log("[Stop] Closing log file.  Bye!");
             slog.Close();
         }

@@ -157,13 +157,13 @@ namespace NetDiag
                         string CleansedURL = Data.EventData[1];
 
                         // The host and an optional count arrive together in one argument,
-                        // separated by a space. For "host 7" the count is 7. A non-numeric second
-                        // token keeps the default of 4.
+                        // separated by a space. For "host 7" the count is 7. A non-numeric or
+                        // non-positive second token keeps the default of 4.
                         if (Data.EventData[1].Contains(' '))
                         {
                             string[] Ary = Data.EventData[1].Split(' ');
                             int ParsedCount;
-                            if (int.TryParse(Ary[1], out ParsedCount))
+                            if (int.TryParse(Ary[1], out ParsedCount) && ParsedCount > 0)
                             {
                                 PingCount = ParsedCount;
                             }
@@ -186,16 +186,18 @@ namespace NetDiag
 
                             while (Pings < PingCount)
                             {
-                                System.Net.NetworkInformation.Ping pingSender = new System.Net.NetworkInformation.Ping();
-                                // Send throws when the host cannot be resolved. The catch below
-                                // turns that into an error line, so a partial run is not reported.
-                                System.Net.NetworkInformation.PingReply reply = pingSender.Send(CleansedURL);
-                                // The status kept is that of the last reply only, and the packet
-                                // count goes up for every reply, whatever its status.
-                                TotalTime = TotalTime + (int)reply.RoundtripTime;
-                                PacketCount++;
-                                Status = reply.Status.ToString();
-                                Pings++;
+                                using (System.Net.NetworkInformation.Ping pingSender = new System.Net.NetworkInformation.Ping())
+                                {
+                                    // Send throws when the host cannot be resolved. The catch below
+                                    // turns that into an error line, so a partial run is not reported.
+                                    System.Net.NetworkInformation.PingReply reply = pingSender.Send(CleansedURL);
+                                    // The status kept is that of the last reply only, and the packet
+                                    // count goes up only for replies that came back.
+                                    TotalTime = TotalTime + (int)reply.RoundtripTime;
+                                    if (reply.Status == System.Net.NetworkInformation.IPStatus.Success) PacketCount++;
+                                    Status = reply.Status.ToString();
+                                    Pings++;
+                                }
                             }
 
                             // The average is floored. For example, 4 pings totalling 103 ms give

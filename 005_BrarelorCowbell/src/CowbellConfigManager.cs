@@ -42,21 +42,22 @@ namespace Brarelor.Cowbell
         /// <returns>String.Empty if the setting doesn't exist</returns>
         public string GetValue(string SettingName, string Channel)
         {
+            string global = string.Empty;
             foreach (System.Xml.XmlNode xn1 in xn.ChildNodes)
             {
                 if (xn1.Attributes["name"].Value == SettingName)
                 {
-                    if (xn1.Attributes["channel"].Value == "")
-                    {
-                        return xn1.Attributes["value"].Value;
-                    }
                     if (xn1.Attributes["channel"].Value == Channel)
                     {
                         return xn1.Attributes["value"].Value;
                     }
+                    if (xn1.Attributes["channel"].Value == "")
+                    {
+                        global = xn1.Attributes["value"].Value;
+                    }
                 }
             }
-            return string.Empty;
+            return global;
         }
 
         /// <summary>

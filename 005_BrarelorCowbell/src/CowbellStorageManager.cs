@@ -30,8 +30,9 @@ namespace Brarelor.Cowbell {
             if (Conn.State != System.Data.ConnectionState.Open) {
                 Conn.Open();
             }
-            System.Data.SQLite.SQLiteCommand cmd = new System.Data.SQLite.SQLiteCommand(Query, Conn);
-            cmd.ExecuteNonQuery();
+            using (System.Data.SQLite.SQLiteCommand cmd = new System.Data.SQLite.SQLiteCommand(Query, Conn)) {
+                cmd.ExecuteNonQuery();
+            }
         }
 
         /// <summary>
@@ -88,8 +89,8 @@ namespace Brarelor.Cowbell {
                 DA.Fill(dt);
                 return dt;
             }
-            catch {
-                throw new Exception("Invalid SQL: " + cmd.CommandText);
+            catch (Exception ex) {
+                throw new Exception("Invalid SQL: " + cmd.CommandText, ex);
             }
         }
 

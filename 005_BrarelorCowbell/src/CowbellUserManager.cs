@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Brarelor.IRC;
 using System.Data;
 using System.IO;
+using System.Security.Cryptography;
 
 namespace Brarelor.Cowbell
 {
@@ -28,6 +29,37 @@ namespace Brarelor.Cowbell
         private static string Escape(string s)
         {
             return s == null ? s : s.Replace("'", "''");
+        }
+
+        /// <summary>
+        /// A salted PBKDF2 hash of a password, as stored in acc_password: salt and hash in base 64.
+        /// </summary>
+        public static string HashPassword(string Password)
+        {
+            using (Rfc2898DeriveBytes kdf = new Rfc2898DeriveBytes(Password, 16, 10000))
+            {
+                return Convert.ToBase64String(kdf.Salt) + ":" + Convert.ToBase64String(kdf.GetBytes(32));
+            }
+        }
+
+        private static bool PasswordMatches(string Password, string Stored)
+        {
+            string[] parts = Stored.Split(':');
+            if (parts.Length != 2)
+            {
+                return false;
+            }
+            byte[] expected = Convert.FromBase64String(parts[1]);
+            using (Rfc2898DeriveBytes kdf = new Rfc2898DeriveBytes(Password, Convert.FromBase64String(parts[0]), 10000))
+            {
+                byte[] actual = kdf.GetBytes(expected.Length);
+                int diff = 0;
+                for (int i = 0; i < expected.Length; i++)
+                {
+                    diff |= expected[i] ^ actual[i];
+                }
+                return diff == 0;
+            }
         }
 
         public void UserJoinedChannel(string nick, string channel)
@@ -114,7 +146,7 @@ namespace Brarelor.Cowbell
             }
             try
             {
-                dt.Rows.Add(0, Username, Password, "", DateTime.Now, CowbellUserLevel.User, Email);
+                dt.Rows.Add(0, Username, HashPassword(Password), "", DateTime.Now, CowbellUserLevel.User, Email);
                 Storage.SaveRecords("accounts", dt);
                 return true;
             }
@@ -139,9 +171,16 @@ namespace Brarelor.Cowbell
                         int accid = Convert.ToInt32(dt.Rows[0]["acc_id"].ToString());
                         if (accid != CallingUser.UserID)
                         {
-                            if (TargetUserLevel == CowbellUserLevel.Controller)
+                            bool controller = Convert.ToInt32(dt.Rows[0]["acc_level"]) == (int)CowbellUserLevel.Controller;
+                            CowbellUser target = new CowbellUser(TargetUsername);
+                            target.UserID = accid;
+                            if (cu != CowbellUserLevel.Controller && (controller || (int)GetAccountChannelLevel(Channel, target) >= (int)cu))
                             {
-                                dt.Rows[0]["acc_level"] = Convert.ToInt32(CowbellUserLevel.Controller).ToString();
+                                throw new Exception("You cannot set the user level of a user at or above your own level.");
+                            }
+                            if (TargetUserLevel == CowbellUserLevel.Controller || controller)
+                            {
+                                dt.Rows[0]["acc_level"] = Convert.ToInt32(TargetUserLevel).ToString();
                                 Storage.SaveRecords("accounts", dt);
                             }
                             Storage.Reset();
@@ -165,10 +204,13 @@ namespace Brarelor.Cowbell
 
         public bool Authenticate(string Username, string Password)
         {
-            DataTable dt = Storage.GetCustomData("SELECT * FROM accounts WHERE acc_name = '"+Escape(Username)+"' AND acc_password = '"+Escape(Password)+"'");
-            if (dt.Rows.Count > 0)
+            DataTable dt = Storage.GetCustomData("SELECT * FROM accounts WHERE acc_name = '" + Escape(Username) + "'");
+            foreach (DataRow dr in dt.Rows)
             {
-                return true;
+                if (PasswordMatches(Password, dr["acc_password"].ToString()))
+                {
+                    return true;
+                }
             }
             return false;
         }

@@ -156,7 +156,7 @@ namespace PrivateMessages
 
                 if (cev.EventType == CowbellEvents.Command)
                 {
-                    if (cev.EventData[0] == "pmsearch")
+                    if (cev.EventData[0] == "pmsearch" && cev.EventData.Count > 1)
                     {
                         DataTable dt = this.CBUtility.StorageManager.GetRecords("private_messages", " msg_to = '" + EscapeValue(cev.Nick.ToLower()) + "' AND msg_data LIKE '%" + EscapeValue(cev.EventData[1]) + "%'");
                         int index = 0;
@@ -203,6 +203,7 @@ namespace PrivateMessages
                             DataTable dt = this.CBUtility.StorageManager.GetRecords("private_messages", " msg_to = '" + EscapeValue(cev.Nick.ToLower()) + "'");
 
                             int i = 0;
+                            int total = cev.EventData[0].ToLower() == "pmread" ? dt.Rows.Cast<DataRow>().Count(r => r["msg_read"].ToString() != "1") : dt.Rows.Count;
                             foreach (DataRow dr in dt.Rows)
                             {
                                 if (cev.EventData[0].ToLower() == "pmread")
@@ -233,9 +234,9 @@ namespace PrivateMessages
                                 }
 
                                 i++;
-                                if (i >= 15 && dt.Rows.Count > 15)
+                                if (i >= 15 && total > 15)
                                 {
-                                    cow.Lines.Add(new CowbellOutputLine("...and " + (dt.Rows.Count - 15) + " more", cev.Nick, CowbellOutputType.Message));
+                                    cow.Lines.Add(new CowbellOutputLine("...and " + (total - 15) + " more", cev.Nick, CowbellOutputType.Message));
                                     break;
                                 }
                             }
@@ -264,6 +265,10 @@ namespace PrivateMessages
                                 }
 
                                 this.CBUtility.StorageManager.SaveRecords("private_messages", dt2);
+                                foreach (PM pm in Messages)
+                                {
+                                    if (pm.ToNick.ToLower() == cev.Nick.ToLower()) pm.Read = true;
+                                }
 
                                 cow.Lines.Add(new CowbellOutputLine("Your messages have been marked as read.  Use " + cev.CommandCharacter + "pmlist or " + cev.CommandCharacter + "pmsearch to accesss them.", cev.Nick, CowbellOutputType.Message));
 
@@ -278,6 +283,8 @@ namespace PrivateMessages
                                     cow.Lines.Add(new CowbellOutputLine("From: " + dr["msg_from"].ToString() + " on: " + dr["msg_date"].ToString(), cev.Nick, CowbellOutputType.Message));
                                     cow.Lines.Add(new CowbellOutputLine(dr["msg_data"].ToString(), cev.Nick, CowbellOutputType.Message));
                                     dr["msg_read"] = 1;
+                                    PM read = Messages.FirstOrDefault(pm => !pm.Read && pm.ToNick.ToLower() == cev.Nick.ToLower() && pm.SentBy == dr["msg_from"].ToString() && pm.Message == dr["msg_data"].ToString());
+                                    if (read != null) read.Read = true;
                                     break;
                                 }
                                 this.CBUtility.StorageManager.SaveRecords("private_messages", dt2);
@@ -305,19 +312,27 @@ namespace PrivateMessages
                             }
                         }
 
-                        if (data.Length > 1 && data[1].Contains('@'))
+                        if (data.Length > 1 && fromuser == "")
+                        {
+                            cow.Lines.Add(new CowbellOutputLine("That message does not exist.", cev.Nick, CowbellOutputType.Message));
+                        }
+                        else if (data.Length > 1 && data[1].Contains('@'))
                         {
                             if ((SMTP != string.Empty) && (SMTPFrom != string.Empty))
                             {
                                 try
                                 {
-                                    MailMessage mail = new MailMessage(SMTPFrom, data[1]);
-                                    mail.Subject = "IRC Private Message from " + fromuser;
-                                    mail.Body = "Private Message from " + fromuser;
-                                    mail.Body = mail.Body + "\r\n\r\n" + umessage;
+                                    using (MailMessage mail = new MailMessage(SMTPFrom, data[1]))
+                                    {
+                                        mail.Subject = "IRC Private Message from " + fromuser;
+                                        mail.Body = "Private Message from " + fromuser;
+                                        mail.Body = mail.Body + "\r\n\r\n" + umessage;
 
-                                    SmtpClient client = new SmtpClient(SMTP);
-                                    client.Send(mail);
+                                        using (SmtpClient client = new SmtpClient(SMTP))
+                                        {
+                                            client.Send(mail);
+                                        }
+                                    }
 
                                     cow.Lines.Add(new CowbellOutputLine("Your message has been forwarded to " + data[1], cev.ReplyTarget, CowbellOutputType.Notice));
                                 }
@@ -345,7 +360,7 @@ namespace PrivateMessages
                         }
                     }
 
-                    if (cev.EventType == CowbellEvents.Command && cev.EventData[0] == "pmsend" && cev.EventData.Count > 1)
+                    if (cev.EventType == CowbellEvents.Command && cev.EventData[0] == "pmsend" && cev.EventData.Count > 1 && cev.EventData[1].Trim().Contains(' '))
                     {                
                         string[] data = cev.EventData[1].Split(new char[] { ' ' }, 2);
 
@@ -376,7 +391,7 @@ namespace PrivateMessages
                     {
                         if (pm.Channel == cev.Channel)
                         {
-                            if (pm.ToNick.ToLower().Trim() == cev.Nick.ToLower().Trim())
+                            if (pm.ToNick.ToLower().Trim() == cev.Nick.ToLower().Trim() && !pm.Read)
                             {
                                 i++;
                             }

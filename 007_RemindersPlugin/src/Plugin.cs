@@ -129,8 +129,8 @@ namespace RemindersPlugin
             get
             {
                 // PROPAGATE triggers loading from storage, TICK fires due reminders, and PRIVMSG
-                // and USERLEFT drive the repeat queues.
-                return (CowbellEvents.Command | CowbellEvents.Part | CowbellEvents.Timer | CowbellEvents.Startup | CowbellEvents.PrivMsg);
+                // and JOIN drive the repeat queues.
+                return (CowbellEvents.Command | CowbellEvents.Join | CowbellEvents.Timer | CowbellEvents.Startup | CowbellEvents.PrivMsg);
             }
         }
 
@@ -233,7 +233,7 @@ namespace RemindersPlugin
             }
             
 
-            if (cev.EventType == CowbellEvents.Part)
+            if (cev.EventType == CowbellEvents.Join)
             {
                 List<Reminder> PresenceReminds = new List<Reminder>();
                 foreach (Reminder r in NotPresentReminders)

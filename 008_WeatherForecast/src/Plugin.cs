@@ -109,11 +109,11 @@ namespace WeatherForecast
 
             try
             {
-                WebClient wc = new WebClient();
-                Stream s = wc.OpenRead(url);
-                StreamReader sr = new StreamReader(s);
-
-                return sr.ReadToEnd();
+                using (WebClient wc = new WebClient())
+                using (StreamReader sr = new StreamReader(wc.OpenRead(url)))
+                {
+                    return sr.ReadToEnd();
+                }
             }
             catch (Exception ex)
             {
@@ -180,9 +180,8 @@ namespace WeatherForecast
                         // DTDs are refused, so a response carrying one fails to load and is
                         // reported as a failed query.
                         readerSettings.DtdProcessing = DtdProcessing.Prohibit;
-                        // The location text is joined to the query string as given, without URL
-                        // encoding.
-                        using (XmlReader reader = XmlReader.Create("http://www.google.com/ig/api?weather=" + Data.EventData[1], readerSettings))
+                        // The location text is percent-escaped so it stays one query parameter.
+                        using (XmlReader reader = XmlReader.Create("http://www.google.com/ig/api?weather=" + Uri.EscapeDataString(Data.EventData[1]), readerSettings))
                         {
                             doc.Load(reader);
                         }

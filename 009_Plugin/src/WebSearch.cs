@@ -69,9 +69,8 @@ namespace Plugin
             byte[] content = new byte[0];
             try
             {
-                System.Net.WebClient client = new System.Net.WebClient();
-                System.IO.Stream stream = client.OpenRead(url);
-                using (StreamReader sr = new StreamReader(stream))
+                using (System.Net.WebClient client = new System.Net.WebClient())
+                using (StreamReader sr = new StreamReader(client.OpenRead(url)))
                 {
                     return sr.ReadToEnd();
                 }
@@ -102,19 +101,17 @@ namespace Plugin
                         // inside the query parameter. A null term becomes an empty query.
                         string url = "http://search.yahooapis.com/WebSearchService/rss/webSearch.xml?appid=YOUR_APP_ID&query=" + Uri.EscapeDataString(Data.EventData[1] ?? "");
                         string feedData = HTTPAsString(url);
-                        MemoryStream ms = new MemoryStream(Encoding.ASCII.GetBytes(feedData));
+                        MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(feedData));
                         // DTDs are ignored and no resolver is set, so parsing the feed never
                         // fetches external entities or schemas.
                         XPathDocument doc = new XPathDocument(XmlReader.Create(ms, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null }));
                         XPathNavigator navigator = doc.CreateNavigator();
-                        XPathNodeIterator elements = navigator.Select("//item[link!='*yahoo*']");
-                        elements.MoveNext();
+                        XPathNodeIterator elements = navigator.Select("//item[not(contains(link, 'yahoo'))]");
+                        XPathNodeIterator link = elements.MoveNext() ? elements.Current.Select("./link") : null;
 
-                        XPathNodeIterator link = elements.Current.Select("./link");
-                        link.MoveNext();
-                        // An empty link value is reported as "nothing found" instead of echoing a
-                        // blank line.
-                        if (link.Current.Value != "")
+                        // No item, an item with no link, or an empty link value is reported as
+                        // "nothing found" instead of echoing a blank line.
+                        if (link != null && link.MoveNext() && link.Current.Value != "")
                         {
                             Result.Lines.Add(new CowbellOutputLine(link.Current.Value, Data.ReplyTarget, CowbellOutputType.Message));
                         }

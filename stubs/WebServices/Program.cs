@@ -97,7 +97,7 @@ namespace WebServices
         static string Search(string words)
         {
             string[] wanted = words.ToLower().Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            StringBuilder xml = new StringBuilder("<?xml version=\"1.0\"?><rss version=\"2.0\"><channel>");
+            StringBuilder xml = new StringBuilder("<?xml version=\"1.0\"?><rss version=\"2.0\"><channel><title>Search results for " + SecurityElement.Escape(words) + "</title>");
             foreach (string[] page in Rows("pages.txt"))
             {
                 string text = (page[0] + " " + page[2]).ToLower();

@@ -25,6 +25,8 @@ namespace Cowbell.Tests
             DataTable accounts = storage.GetRecords("accounts");
             Assert.Equal(1, accounts.Rows.Count);
             Assert.Equal("alice", accounts.Rows[0]["acc_name"]);
+            Assert.NotEqual("secret", accounts.Rows[0]["acc_password"]);
+            Assert.True(new CowbellUserManager(null, null, false, storage).Authenticate("alice", "secret"));
             Assert.Equal(6L, accounts.Rows[0]["acc_level"]);
         }
 

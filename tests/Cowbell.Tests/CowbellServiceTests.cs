@@ -34,6 +34,8 @@ namespace Cowbell.Tests
         {
             Server.Say("plain", "Cowbell", "calc 2+3");
             Server.Expect("PRIVMSG plain :Result: 5");
+            Server.Say("plain", "Cowbell", "calc ");
+            Server.Expect("PRIVMSG plain :I was unable to calculate that equation.");
             Server.Say("oper", "Cowbell", "remindstats #cowbell");
             Server.Expect("PRIVMSG oper :There are ");
             Server.Say("oper", "Cowbell", "remindstats");
@@ -72,6 +74,10 @@ namespace Cowbell.Tests
             Assert.DoesNotContain("dave", Seen().NickList);
             Server.Send(":dave2!d@127.0.0.1 PART #cowbell :bye");
             Assert.DoesNotContain("dave2", Seen().NickList);
+            Server.Send(":fay!f@127.0.0.1 JOIN :#cowbell");
+            Server.Send(":oper!o@127.0.0.1 KICK #cowbell fay :out");
+            Assert.DoesNotContain("fay", Seen().NickList);
+            Assert.Contains("oper", Seen().NickList);
             Server.Send(":erin!e@127.0.0.1 JOIN :#cowbell");
             Server.Send(":erin!e@127.0.0.1 QUIT :gone");
             Assert.DoesNotContain("erin", Seen().NickList);

@@ -61,9 +61,12 @@ namespace Cowbell.Tests
             cm.SetValue("topic", "tea", "#cowbell");
             cm.SetValue("topic", "coffee", "#other");
             cm.SetValue("greeting", "hi");
+            cm.SetValue("greeting", "hey", "#cowbell");
 
             CowbellConfigManager again = new CowbellConfigManager("{2F938470-00F0-47b1-8F4A-B429B3EEED30}", Path.Combine(Fixture.Dir, "Data"));
             Assert.Equal("hi", again.GetValue("greeting"));
+            Assert.Equal("hey", again.GetValue("greeting", "#cowbell"));
+            Assert.Equal("hi", again.GetValue("greeting", "#other"));
             Assert.Equal("tea", again.GetValue("topic", "#cowbell"));
             Assert.Equal("coffee", again.GetValue("topic", "#other"));
             Assert.Equal("", again.GetValue("topic"));
@@ -78,6 +81,7 @@ namespace Cowbell.Tests
             Assert.Equal("The account name already exists.", Assert.Throws<Exception>(() => um.CreateAccount("una", "x", "x")).Message);
             Assert.True(um.Authenticate("una", "pw"));
             Assert.False(um.Authenticate("una", "wrong"));
+            Assert.NotEqual("pw", um.GetAccountProperty("una", "acc_password"));
             int id = um.GetAccountID("una");
             Assert.True(id > 0);
             Assert.Equal("una@example.org", um.GetAccountProperty("una", "acc_email"));
@@ -96,6 +100,18 @@ namespace Cowbell.Tests
             CowbellUser una = new CowbellUser("una");
             una.UserID = id;
             Assert.Equal(CowbellUserLevel.Voice, um.GetAccountChannelLevel("#cowbell", una));
+
+            // Only a controller sets or changes the level of a user at or above the caller's own.
+            CowbellUser ctl = new CowbellUser("ctl");
+            ctl.Channels.Add(new CowbellChannelMembership("#cowbell", CowbellUserLevel.Controller, true));
+            ctl.Authenticated = true;
+            um.CreateAccount("vic", "pw", "vic@example.org");
+            Assert.True(um.SetUserLevel(ctl, "#cowbell", "vic", CowbellUserLevel.Operator));
+            Assert.Equal("You cannot set the user level of a user at or above your own level.", Assert.Throws<Exception>(() => um.SetUserLevel(boss, "#cowbell", "vic", CowbellUserLevel.User)).Message);
+            Assert.True(um.SetUserLevel(ctl, "#cowbell", "vic", CowbellUserLevel.Controller));
+            Assert.Equal("7", um.GetAccountProperty("vic", "acc_level"));
+            Assert.True(um.SetUserLevel(ctl, "#cowbell", "vic", CowbellUserLevel.User));
+            Assert.Equal("1", um.GetAccountProperty("vic", "acc_level"));
         }
     }
 }

@@ -134,7 +134,7 @@ namespace Cowbell.Tests
             Server.Say("ghost", "Cowbell", "remind #cowbell +0 boo");
             Server.Expect("Attention:\x02 ghost:  boo", 7);
             Server.Expect("PRIVMSG #cowbell :This event will occur again when ghost is present.");
-            Server.Send(":ghost!g@127.0.0.1 PART #cowbell :bye");
+            Server.Send(":ghost!g@127.0.0.1 JOIN :#cowbell");
             Server.Expect("Attention:\x02 ghost:  boo");
         }
 
