@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Brarelor.Cowbell;
 using Ionic.Zip;
@@ -156,6 +157,9 @@ namespace Cowbell.Tests
             Server.Expect("PRIVMSG #cowbell :New Plugin Installed: Cowbell Calculator version 1.0.0.  1 new commands, 0 new settings.", 20);
             Assert.True(File.Exists(Path.Combine(plugins, "CBCalc.dll")));
             Assert.False(File.Exists(Path.Combine(inbox, "calc.zip")));
+            // The zip that held no plugin is closed again.
+            Process fds = Process.Start(new ProcessStartInfo("ls", "-l /proc/" + Process.GetCurrentProcess().Id + "/fd") { UseShellExecute = false, RedirectStandardOutput = true });
+            Assert.DoesNotContain("bad.zip", fds.StandardOutput.ReadToEnd());
             Server.Say("plain", "#cowbell", "!calc 6*7");
             Server.Expect("PRIVMSG #cowbell :Result: 42");
         }
