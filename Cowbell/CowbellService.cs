@@ -1,6 +1,5 @@
 using Ionic.Zip;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -56,7 +55,7 @@ namespace Cowbell
         private CowbellStorageManager cs = new CowbellStorageManager("cowbell", AppDataDir);
         public List<string> IncomingPlugins = new List<string>();
         public Timer PluginProcessor = new Timer(5000);
-        public TcpListener QuitMessage = new TcpListener(new IPAddress(new byte[] { 127, 0, 0, 1 }), 2999);
+        public TcpListener QuitMessage = new TcpListener(IPAddress.Loopback, 2999);
         public string QuitMessageString = "Bye now!";
         public List<string> FilesToDelete = new List<string>();
         public Timer DeleteTimer = new Timer(60000);
@@ -140,9 +139,8 @@ namespace Cowbell
             }
             if (incoming.Length == 0) return;
             Log("[Inbox] Beginning Inbox Processing...");
-            foreach (var thing in incoming)
+            foreach (var file in incoming)
             {
-                var file = thing;
                 Log("[Inbox] Processing " + file);
                 ZipFile zip = null;
                 try
@@ -366,9 +364,9 @@ namespace Cowbell
             if ((e.Target.ToLower() == irc.IrcNick.ToLower()) || (e.Target.ToLower() == irc.IrcAlternateNick.ToLower()))
             {
                 string[] parts = e.EventData.Split(new char[] { ' ' }, 2);
-                foreach (var thingo in Commands)
+                foreach (var definition in Commands)
                 {
-                    if (thingo.Command.ToLower() == parts[0].ToLower())
+                    if (definition.Command.ToLower() == parts[0].ToLower())
                     {
                         if (parts.Length > 1)
                         {
@@ -377,9 +375,9 @@ namespace Cowbell
                                 string[] bits = parts[1].Split(new char[] { ' ' }, 2);
                                 // Command is in channel.
                                 var usr = Users.GetUser(e.Nick);
-                                if ((usr != null) && (usr.ChannelUserLevel(bits[0]) >= thingo.RequiredUserLevel))
+                                if ((usr != null) && (usr.ChannelUserLevel(bits[0]) >= definition.RequiredUserLevel))
                                 {
-                                    Log("Executing command " + thingo.Command + " in private message mode 0");
+                                    Log("Executing command " + definition.Command + " in private message mode 0");
                                     CowbellEventValues cev = EventValues(e.Nick, bits[0], CowbellEvents.Command);
                                     cev.ReplyTarget = e.Nick;
                                     cev.EventData.Add(parts[0]);
@@ -395,9 +393,9 @@ namespace Cowbell
                             {
                                  // Command is not in channel.
                                 var usr = Users.GetUser(e.Nick);
-                                if ((usr != null) && (usr.GlobalUserLevel >= thingo.RequiredUserLevel))
+                                if ((usr != null) && (usr.GlobalUserLevel >= definition.RequiredUserLevel))
                                 {
-                                    Log("Executing command " + thingo.Command + " in private message mode 1");
+                                    Log("Executing command " + definition.Command + " in private message mode 1");
                                     CowbellEventValues cev = EventValues(e.Nick, e.Nick, CowbellEvents.Command);
                                     cev.EventData.Add(parts[0]);
                                     if (parts.Length > 1) cev.EventData.Add(parts[1]);
@@ -412,9 +410,9 @@ namespace Cowbell
                         else
                         {
                             var usr = Users.GetUser(e.Nick);
-                            if ((usr != null) && (usr.GlobalUserLevel >= thingo.RequiredUserLevel))
+                            if ((usr != null) && (usr.GlobalUserLevel >= definition.RequiredUserLevel))
                             {
-                                Log("Executing command " + thingo.Command + " in private message mode 2");
+                                Log("Executing command " + definition.Command + " in private message mode 2");
                                 CowbellEventValues cev = EventValues(e.Nick, e.Nick, CowbellEvents.Command);
                                 cev.EventData.Add(parts[0]);
                                 if (parts.Length > 1) cev.EventData.Add(parts[1]);
@@ -483,16 +481,16 @@ namespace Cowbell
                         return;
                     }
                 }
-                foreach (var thingy in Commands)
+                foreach (var definition in Commands)
                 {
-                    if (thingy.Command.ToLower() == bits[0].ToLower())
+                    if (definition.Command.ToLower() == bits[0].ToLower())
                     {
                         var u = Users.GetUser(e.Nick);
                         if (Debug)
                         {
-                            irc.Say(e.Target, e.Nick + " issued command " + command + " requiring user level " + thingy.RequiredUserLevel + ".  User possesses user level " + u.ChannelUserLevel(e.Target));
+                            irc.Say(e.Target, e.Nick + " issued command " + command + " requiring user level " + definition.RequiredUserLevel + ".  User possesses user level " + u.ChannelUserLevel(e.Target));
                         }
-                        if ((u != null) && (u.ChannelUserLevel(e.Target) >= thingy.RequiredUserLevel))
+                        if ((u != null) && (u.ChannelUserLevel(e.Target) >= definition.RequiredUserLevel))
                         {
 
                             CowbellEventValues cev = EventValues(e.Nick, e.Target, CowbellEvents.Command);
@@ -638,7 +636,6 @@ namespace Cowbell
 
         public void InvokePlugins(CowbellEventValues cev)
         {
-            var startTime = DateTime.Now;
             List<ICowbellPlugin> toRemove = new List<ICowbellPlugin>();
             if (Debug) Log("Debug: Invoking plugin for " + cev.EventType + " (" + (cev.EventData.Count > 0 ? cev.EventData[0] : "") + ")");
             foreach (var item in LoadedPlugins)
@@ -673,8 +670,7 @@ namespace Cowbell
                         Log("---------------------------");
                     }
 
-                    var endPluginTime = DateTime.Now;
-                    TimeSpan pluginDelay = endPluginTime - startPluginTime;
+                    TimeSpan pluginDelay = DateTime.Now - startPluginTime;
                     if (pluginDelay.TotalSeconds > 15 && pluginDelay.TotalSeconds < 60)
                     {
                         Log("-- Plugin " + item.PluginName + item.PluginID + " took more than 15 seconds to return.");
@@ -694,8 +690,6 @@ namespace Cowbell
             {
                 LoadedPlugins.Remove(item);
             }
-            var endTime = DateTime.Now;
-            TimeSpan dt = endTime - startTime;
         }
 
         /// <summary>
@@ -734,16 +728,15 @@ namespace Cowbell
             {
                 ICowbellPlugin plugin = null;
 
-                Assembly currentAssemply = Assembly.LoadFile(file);
-                foreach (Type type in currentAssemply.GetTypes())
+                Assembly currentAssembly = Assembly.LoadFile(file);
+                foreach (Type type in currentAssembly.GetTypes())
                 {
                     if (!type.IsClass || type.IsNotPublic) continue;
                     Type[] interfaces = type.GetInterfaces();
 
-                    if (((IList)interfaces).Contains(typeof(ICowbellPlugin)))
+                    if (interfaces.Contains(typeof(ICowbellPlugin)))
                     {
-                        object aPluginObj = Activator.CreateInstance(type);
-                        ICowbellPlugin aPlugin = (ICowbellPlugin)aPluginObj;
+                        ICowbellPlugin aPlugin = (ICowbellPlugin)Activator.CreateInstance(type);
 
 
                         // Load Plugin information.
