@@ -10,14 +10,14 @@ namespace Brarelor.Cowbell {
         private SQLiteConnection Conn;
         private string PluginID = "";
         private string DataDir = "";
-        private string SDF = "";
+        private string DatabaseFile = "";
         private SQLiteDataAdapter DA = null;
 
         public CowbellStorageManager(string id, string dir) {
             PluginID = id;
             DataDir = dir;
-            SDF = Path.Combine(dir, id + ".cds");
-            ConnStr = "data source=\"" + SDF + "\"";
+            DatabaseFile = Path.Combine(dir, id + ".cds");
+            ConnStr = "data source=\"" + DatabaseFile + "\"";
             Conn = new System.Data.SQLite.SQLiteConnection(ConnStr);
         }
 

@@ -83,7 +83,7 @@ namespace Brarelor.Cowbell
             else
             {
                 bool authenticated = false;
-                CowbellUser cu = (CowbellUser)GetUser(nick);
+                CowbellUser cu = GetUser(nick);
 
                 if (GetUser(nick).GlobalUserLevel == CowbellUserLevel.Controller)
                 {
@@ -162,8 +162,8 @@ namespace Brarelor.Cowbell
             Channel = Channel.ToLower();
             if (CallingUser.Authenticated)
             {
-                CowbellUserLevel cu = CallingUser.ChannelUserLevel(Channel);
-                if ((int)cu > (int)TargetUserLevel || cu == CowbellUserLevel.Controller)
+                CowbellUserLevel callingLevel = CallingUser.ChannelUserLevel(Channel);
+                if (callingLevel > TargetUserLevel || callingLevel == CowbellUserLevel.Controller)
                 {
                     DataTable dt = Storage.GetRecords("accounts", "acc_name = '" + Escape(TargetUsername) + "'");
                     if (dt.Rows.Count > 0)
@@ -174,7 +174,7 @@ namespace Brarelor.Cowbell
                             bool controller = Convert.ToInt32(dt.Rows[0]["acc_level"]) == (int)CowbellUserLevel.Controller;
                             CowbellUser target = new CowbellUser(TargetUsername);
                             target.UserID = accid;
-                            if (cu != CowbellUserLevel.Controller && (controller || (int)GetAccountChannelLevel(Channel, target) >= (int)cu))
+                            if (callingLevel != CowbellUserLevel.Controller && (controller || GetAccountChannelLevel(Channel, target) >= callingLevel))
                             {
                                 throw new Exception("You cannot set the user level of a user at or above your own level.");
                             }
