@@ -154,7 +154,7 @@ namespace NetDiag
                     if (Data.EventData.Count > 1)
                     {
                         int PingCount = 4;
-                        string CleansedURL = Data.EventData[1];
+                        string Host = Data.EventData[1];
 
                         // The host and an optional count arrive together in one argument,
                         // separated by a space. For "host 7" the count is 7. A non-numeric or
@@ -167,7 +167,7 @@ namespace NetDiag
                             {
                                 PingCount = ParsedCount;
                             }
-                            CleansedURL = Ary[0];
+                            Host = Ary[0];
                         }
 
                         // This caps the count so one command sends at most ten pings; for example,
@@ -190,7 +190,7 @@ namespace NetDiag
                                 {
                                     // Send throws when the host cannot be resolved. The catch below
                                     // turns that into an error line, so a partial run is not reported.
-                                    System.Net.NetworkInformation.PingReply reply = pingSender.Send(CleansedURL);
+                                    System.Net.NetworkInformation.PingReply reply = pingSender.Send(Host);
                                     // The status kept is that of the last reply only, and the packet
                                     // count goes up only for replies that came back.
                                     TotalTime = TotalTime + (int)reply.RoundtripTime;
@@ -202,11 +202,11 @@ namespace NetDiag
 
                             // The average is floored. For example, 4 pings totalling 103 ms give
                             // 25.75, which is reported as 25 ms.
-                            Output.Lines.Add(new CowbellOutputLine("Ping Response for " + CleansedURL + ": " + Status + "; Avg Roundtrip: " + Math.Floor((double)TotalTime / (double)PingCount) + "ms; Packets returned " + PacketCount + " of " + PingCount, Data.ReplyTarget, CowbellOutputType.Message));
+                            Output.Lines.Add(new CowbellOutputLine("Ping Response for " + Host + ": " + Status + "; Avg Roundtrip: " + Math.Floor((double)TotalTime / PingCount) + "ms; Packets returned " + PacketCount + " of " + PingCount, Data.ReplyTarget, CowbellOutputType.Message));
                         }
                         catch (Exception Ex)
                         {
-                            Output.Lines.Add(new CowbellOutputLine("Error (" + CleansedURL + "): " + Ex.Message, Data.ReplyTarget, CowbellOutputType.Message));
+                            Output.Lines.Add(new CowbellOutputLine("Error (" + Host + "): " + Ex.Message, Data.ReplyTarget, CowbellOutputType.Message));
                         }
                     }
                 }

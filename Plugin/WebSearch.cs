@@ -65,8 +65,6 @@ namespace Plugin
         /// </summary>
         public string HTTPAsString(string url)
         {
-            ASCIIEncoding encode = new ASCIIEncoding();
-            byte[] content = new byte[0];
             try
             {
                 using (System.Net.WebClient client = new System.Net.WebClient())

@@ -149,7 +149,7 @@ namespace PrivateMessages
                     {
                         PM pm = new PM(dr["msg_to"].ToString(), dr["msg_data"].ToString(), dr["msg_from"].ToString(), dr["msg_channel"].ToString());
                         pm.SentDate = (DateTime)dr["msg_date"];
-                        pm.Read = (dr["msg_read"].ToString() == "0" ? false : true);
+                        pm.Read = dr["msg_read"].ToString() != "0";
                         Messages.Add(pm);
                     }
                 }
@@ -162,9 +162,6 @@ namespace PrivateMessages
                         int index = 0;
                         foreach (DataRow dr in dt.Rows)
                         {
-                            DateTime sendTime = (DateTime)dr["msg_date"];
-                            TimeSpan ts = System.DateTime.Now - sendTime;
-
                             string line = dr["msg_id"].ToString().PadRight(5) + " ";
                             line += dr["msg_from"].ToString().PadRight(12) + " ";
 
@@ -177,7 +174,7 @@ namespace PrivateMessages
                                 line += dr["msg_data"].ToString();
                             }
 
-                            cow.Lines.Add(new CowbellOutputLine(line.ToString(), cev.Nick, CowbellOutputType.Message));
+                            cow.Lines.Add(new CowbellOutputLine(line, cev.Nick, CowbellOutputType.Message));
 
                             index++;
                             if (index >= 15 && dt.Rows.Count > 15)
@@ -230,7 +227,7 @@ namespace PrivateMessages
                                     {
                                         line += dr["msg_data"].ToString();
                                     }
-                                    cow.Lines.Add(new CowbellOutputLine(line.ToString(), cev.Nick, CowbellOutputType.Message));
+                                    cow.Lines.Add(new CowbellOutputLine(line, cev.Nick, CowbellOutputType.Message));
                                 }
 
                                 i++;
@@ -406,10 +403,7 @@ namespace PrivateMessages
             catch (Exception ex)
             {
                 cow.Lines.Add(new CowbellOutputLine(ex.Message, cev.Channel, CowbellOutputType.Raw));
-                string stackTrace = ex.StackTrace;
-                string[] stackTraceSplit = stackTrace.Split('\n');
-
-                foreach (string str in stackTraceSplit)
+                foreach (string str in ex.StackTrace.Split('\n'))
                 {
                     cow.Lines.Add(new CowbellOutputLine(str, cev.Channel, CowbellOutputType.Raw));
                 }

@@ -128,8 +128,8 @@ namespace RemindersPlugin
         {
             get
             {
-                // PROPAGATE triggers loading from storage, TICK fires due reminders, and PRIVMSG
-                // and JOIN drive the repeat queues.
+                // Startup triggers loading from storage, Timer fires due reminders, and PrivMsg
+                // and Join drive the repeat queues.
                 return (CowbellEvents.Command | CowbellEvents.Join | CowbellEvents.Timer | CowbellEvents.Startup | CowbellEvents.PrivMsg);
             }
         }
@@ -281,7 +281,7 @@ namespace RemindersPlugin
                 // all.
                 if (cev.EventData[0].ToLower() == "remind" && cev.EventData.Count == 2)
                 {
-                    string thing = "";
+                    string reminderText = "";
                     DateTime tm = System.DateTime.Now;
                     bool parsed = false;
                     // Splits into at most three parts, so parsebits[0] and parsebits[1] can hold a
@@ -303,7 +303,7 @@ namespace RemindersPlugin
                             // Replace removes every occurrence of the time text, not just the
                             // leading one, so the stored message can lose later matches too and
                             // keeps its leading space.
-                            thing = cev.EventData[1].Replace(tmstr, "");
+                            reminderText = cev.EventData[1].Replace(tmstr, "");
 
                         }
                         catch { }
@@ -316,7 +316,7 @@ namespace RemindersPlugin
                             string tmstr = parsebits[0];
                             tm = System.DateTime.Parse(tmstr);
                             parsed = true;
-                            thing = cev.EventData[1].Replace(tmstr, "");
+                            reminderText = cev.EventData[1].Replace(tmstr, "");
                         }
                         catch { }
                     }
@@ -333,7 +333,7 @@ namespace RemindersPlugin
                                 // parsed false.
                                 tm = System.DateTime.Now.AddMinutes(Convert.ToInt32(tmstr.Trim('+')));
                                 parsed = true;
-                                thing = cev.EventData[1].Replace(tmstr, "");
+                                reminderText = cev.EventData[1].Replace(tmstr, "");
                             }
                         }
                         catch { }
@@ -343,15 +343,15 @@ namespace RemindersPlugin
                     {
                         // A time already in the past is still accepted, but its minute can never
                         // match again, so it stays in the pending list until restart, when
-                        // PROPAGATE skips it.
-                        Reminders.Add(new Reminder(0,tm,cev.User, thing, false, cev.Channel));
+                        // Startup skips it.
+                        Reminders.Add(new Reminder(0,tm,cev.User, reminderText, false, cev.Channel));
                         mylines.Lines.Add(new CowbellOutputLine("Reminder set for " + tm.ToString(), cev.Channel, CowbellOutputType.Message));
 
                         // save to storage
                         DataTable dt = CBUtility.StorageManager.GetSchema("reminders");
                         // Column order follows the stored schema: id, user, time, message,
                         // channel. The time is saved as text and read back with DateTime.Parse.
-                        dt.Rows.Add(0, cev.User.Nick, tm.ToString(), thing, cev.Channel);
+                        dt.Rows.Add(0, cev.User.Nick, tm.ToString(), reminderText, cev.Channel);
                         CBUtility.StorageManager.SaveRecords("reminders", dt);
                     }
                     else

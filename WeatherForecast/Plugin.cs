@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 using System.Xml;
 using Brarelor.Cowbell;
 using System.Net;
@@ -104,9 +103,6 @@ namespace WeatherForecast
         #region Custom Code
         public string HTTPAsString(string url)
         {
-            ASCIIEncoding Encoder = new ASCIIEncoding();
-            byte[] Buffer = new byte[0];
-
             try
             {
                 using (WebClient wc = new WebClient())
