@@ -156,6 +156,8 @@ namespace Cowbell.Tests
             File.Copy(Path.Combine(work, "calc.zip"), Path.Combine(inbox, "calc.zip"));
             Server.Expect("PRIVMSG #cowbell :New Plugin Installed: Cowbell Calculator version 1.0.0.  1 new commands, 0 new settings.", 20);
             Assert.True(File.Exists(Path.Combine(plugins, "CBCalc.dll")));
+            // The zip is deleted just after the announcement.
+            for (int i = 0; i < 50 && File.Exists(Path.Combine(inbox, "calc.zip")); i++) System.Threading.Thread.Sleep(100);
             Assert.False(File.Exists(Path.Combine(inbox, "calc.zip")));
             // The zip that held no plugin is closed again.
             Process fds = Process.Start(new ProcessStartInfo("ls", "-l /proc/" + Process.GetCurrentProcess().Id + "/fd") { UseShellExecute = false, RedirectStandardOutput = true });
